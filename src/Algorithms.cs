@@ -465,10 +465,10 @@ namespace InFalsusPractice
             sectionText = section.Success ? text.Substring(sectionStart, sectionEnd - sectionStart) : "[Shortcuts]" + newLine;
             for (int index = 0; index < bindings.Length; index++)
             {
-                if ((index < 3 && bindings[index].Key == UnityEngine.KeyCode.None) ||
-                    (bindings[index].Key != UnityEngine.KeyCode.None && !ShortcutChord.Allowed(bindings[index]))) throw new ArgumentException("Invalid shortcut binding");
+                if ((index < 3 && bindings[index].Key == 0) ||
+                    (bindings[index].Key != 0 && !ShortcutChord.Allowed(bindings[index]))) throw new ArgumentException("Invalid shortcut binding");
                 for (int earlier = 0; earlier < index; earlier++)
-                    if (bindings[index].Key != UnityEngine.KeyCode.None && bindings[index].Equals(bindings[earlier])) throw new ArgumentException("Duplicate shortcut binding");
+                    if (bindings[index].Key != 0 && bindings[index].Equals(bindings[earlier])) throw new ArgumentException("Duplicate shortcut binding");
                 string line = PracticeShortcuts.ConfigKeys[index] + " = " + bindings[index].ConfigText;
                 // Existing key lines are replaced only inside the Shortcuts section. Other lines
                 // and comments stay as they are.

@@ -59,7 +59,7 @@ public sealed class CoachingCapture {
         _array = null;
         _source = null;
         _slices = null;
-        _playerPointer = nint.Zero;
+        _playerPointer = IntPtr.Zero;
     }
 
     public void Invalidate(string reason) {
@@ -284,7 +284,7 @@ public sealed class CoachingCapture {
         if (_grades != null)
             for (int i = 0; i < _grades.Length; i++) if (_grades[i] != 0 && (_grades[i] & 128) == 0) {
                 PracticeNote n = _notes![i];
-                run.Events.Add(new CoachingEvent { NoteIndex = i, ChartTime = n.Start, Grade = Grade(_grades[i]), TimingDirection = n.Kind == NoteKind.Timing ? _directions![i] : 0, TimingValid = false, Rate = 1 });
+                run.Events.Add(new CoachingEvent { NoteIndex = i, ChartTime = n.Start, Grade = Grade(_grades[i]), TimingDirection = n.Kind == PracticeNoteKind.Tap ? _directions![i] : 0, TimingValid = false, Rate = 1 });
             }
         if (!_ready && run.CaptureNote.Length == 0)
             run.CaptureNote = "谱面未完成载入或提前退出，按已采集判定展示，不学习缺失数据";

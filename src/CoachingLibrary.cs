@@ -335,10 +335,10 @@ public static class CoachingLibrary
                 bool verified = false;
                 foreach (CoachingMistake mistake in pattern.Mistakes)
                 {
-                    // Only clash, pattern or slow mistakes within 25 ms of the focus time with a
+                    // Only small exact, Near or Break mistakes within 25 ms of the focus time with a
                     // valid note index can verify a task.
                     if (Math.Abs(mistake.Start - pattern.FocusTime) >= .025 ||
-                        mistake.Grade is not (CoachingGrade.Clash or CoachingGrade.Pattern or CoachingGrade.Slow) ||
+                        mistake.Grade is not (CoachingGrade.SmallExact or CoachingGrade.Near or CoachingGrade.Break) ||
                         mistake.NoteIndex < 0 || mistake.NoteIndex >= run.Notes.Count) continue;
                     PracticeNote note = run.Notes[mistake.NoteIndex];
                     int noteMask = CoachingPatterns.FloorTapMask(note);
@@ -394,7 +394,7 @@ public static class CoachingLibrary
         // Only width-1 floor taps at the axis time (within 0.5 ms) on whole lanes 1-4 form the
         // comparison chord.
         foreach (PracticeNote note in run.Notes)
-            if (note.Kind == PracticeNoteKind.Note && note.Surface == PracticeNoteSurface.Floor && Math.Abs(note.Width - 1f) <= .001f && Math.Abs(note.Start - time) <= 5e-4)
+            if (note.Kind == PracticeNoteKind.Tap && note.Surface == PracticeNoteSurface.Floor && Math.Abs(note.Width - 1f) <= .001f && Math.Abs(note.Start - time) <= 5e-4)
             {
                 int lane = (int)Math.Round(note.Lane);
                 if (lane is >= 1 and <= 4 && Math.Abs(note.Lane - lane) <= .001f) floor |= 1 << (lane - 1);

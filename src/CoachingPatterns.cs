@@ -6,7 +6,7 @@ namespace InFalsusPractice {
     public static class CoachingPatterns {
         const double ChordGap = 0.025, FastRollGap = 0.200, NearbyGap = 0.320;
         internal static bool KeyboardInput(PracticeNote n) { return (n.Kind == PracticeNoteKind.Tap || n.Kind == PracticeNoteKind.Hold) && (n.Surface == PracticeNoteSurface.Floor || n.Surface == PracticeNoteSurface.Side); }
-        internal static bool SkyInput(PracticeNote n) { return n.Kind == PracticeNoteKind.Sky || n.Kind == PracticeNoteKind.HoldSky || n.Surface == PracticeNoteSurface.Air; }
+        internal static bool SkyInput(PracticeNote n) { return n.Kind == PracticeNoteKind.Sky || n.Surface == PracticeNoteSurface.Air; }
         internal static string InputGroup(PracticeNote n) { return KeyboardInput(n) ? "keyboard" : n.Kind == PracticeNoteKind.Flick ? "flick" : SkyInput(n) ? "field" : "unknown"; }
         internal static int KeyboardTapMask(PracticeNote n) { return n.Kind != PracticeNoteKind.Tap ? 0 : CoachingConstraints.KeyboardMask(n); }
         class Step {
@@ -32,7 +32,7 @@ namespace InFalsusPractice {
                 // Only clean judgements at normal speed are counted. Flagged events, unknown
                 // grades and any rate more than 0.001 away from 1.0 are skipped, so slowed
                 // practice is never picked as the focus.
-                if (judgement == null || !focused.Contains(judgement.NoteIndex) || judgement.Grade == CoachingGrade.None || judgement.Grade == CoachingGrade.Unknown || judgement.Flags != CoachingEventFlags.None || !double.IsFinite(judgement.Rate) || Math.Abs(judgement.Rate - 1.0) > 0.001) continue;
+                if (judgement == null || !focused.Contains(judgement.NoteIndex) || judgement.Grade == CoachingGrade.None || judgement.Grade == CoachingGrade.Unknown || judgement.Flags != CoachingFlags.None || !double.IsFinite(judgement.Rate) || Math.Abs(judgement.Rate - 1.0) > 0.001) continue;
                 // Ordinal is 1-based within the practised range.
                 int ordinal = 0; for (int i = offset; i < offset + count; i++) if (order[i] == judgement.NoteIndex) { ordinal = i - offset + 1; break; }
                 var failed = notes[judgement.NoteIndex];

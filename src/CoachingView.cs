@@ -396,7 +396,7 @@ namespace InFalsusPractice
                 : null;
             // English lines go in fixed slots. Other languages use the stats block, which wraps
             // and shrinks text to fit above the footer.
-            if (LocalText.Language == Language.English)
+            if (LocalText.Language == UiLanguage.English)
             {
                 Text(14f, 115f, StatsWidth, 22f, meta, _small, Muted);
                 if (meta2 != null)
@@ -510,8 +510,8 @@ namespace InFalsusPractice
             (string Text, Color Color)[] fields)
         {
             int originalSize = _small.fontSize;
-            float gap = LocalText.Language == Language.English ? 3f : 1f;
-            if (LocalText.Language != Language.English)
+            float gap = LocalText.Language == UiLanguage.English ? 3f : 1f;
+            if (LocalText.Language != UiLanguage.English)
             {
                 while (_small.fontSize > 8)
                 {
@@ -965,7 +965,7 @@ namespace InFalsusPractice
         {
             int originalSize = style.fontSize;
             string[] lines = WrapLines(value, w, maximum, style);
-            if (LocalText.Language != Language.English)
+            if (LocalText.Language != UiLanguage.English)
             {
                 while (lines.Length * LineBox(style) > (_footerTop - y - 3f) * _scale
                        && style.fontSize > Math.Max(8, (int)(14f * _scale)))

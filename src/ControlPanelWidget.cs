@@ -99,7 +99,7 @@ public sealed class ControlPanelWidget:PracticeWidget{
   Label(657,92,51,18,state.ProjectionSeconds.ToString("0.##",CultureInfo.InvariantCulture)+" 秒",_small,Ink);
   if(Button(710,88,24,23,"+"))Emit(send,PracticeCommandType.SetProjectionSeconds,state.ProjectionSeconds+.5);
   GUI.enabled=canControl;
-  MapModeButton(502,119,72,"预览",ProjectionSelectionMode.Preview);MapModeButton(582,119,72,"设置 A",ProjectionSelectionMode.A);MapModeButton(662,119,72,"设置 B",ProjectionSelectionMode.B);
+  MapModeButton(502,119,72,"预览",ProjectionSelectionMode.Preview);MapModeButton(582,119,72,"设置 A",ProjectionSelectionMode.SetA);MapModeButton(662,119,72,"设置 B",ProjectionSelectionMode.SetB);
   Label(502,151,232,14,"滚轮预览 · Shift 选 A · Ctrl 选 B",_tiny,Muted);
   Label(502,175,146,18,"循环间倒计时",_small,Muted);Label(675,175,59,18,state.CountdownSeconds.ToString("0.0",CultureInfo.InvariantCulture)+" 秒",_small,Ink);
   // 0~5 秒 · 0.5 秒粒度，滑块值量化后才下发。
@@ -125,7 +125,7 @@ public sealed class ControlPanelWidget:PracticeWidget{
   GUI.enabled=true;Label(14,135,232,72,"点击“修改”，按下新组合。\n支持 Ctrl / Alt / Shift。\n松开整组保存；Esc 取消。\n设置页内暂停快捷键。",_wrap,Muted);
   var canEdit=state.CanEditShortcuts&&!bindings.Capturing;GUI.enabled=canEdit;
   if(Button(14,224,112,23,"恢复默认"))Emit(send,PracticeCommandType.ResetShortcuts);
-  GUI.enabled=true;if(Button(134,224,112,23,bindings.Capturing?"取消修改":"返回控制"))Emit(send,bindings.Capturing?PracticeCommandType.CancelKeyCapture:PracticeCommandType.ToggleShortcuts);
+  GUI.enabled=true;if(Button(134,224,112,23,bindings.Capturing?"取消修改":"返回控制"))Emit(send,bindings.Capturing?PracticeCommandType.CancelShortcutCapture:PracticeCommandType.ToggleShortcuts);
   Fill(R(251,50,1,198),new Color(.25f,.53f,.64f,.22f));
   Label(258,53,150,20,"功能",_small,Muted);Label(420,53,172,20,"对应按键",_small,Muted);
   // 快捷键列表随面板拉高而均分行距/字号，最高到 18.5px 行距：
@@ -137,7 +137,7 @@ public sealed class ControlPanelWidget:PracticeWidget{
    string binding=bindings.Label(i);Label(420,y,174,textH,binding,binding.Length>16?_tiny:_small,i==bindings.CapturingAction?Gold:Cyan);
    // During capture, only the row being captured stays clickable, so it can be cancelled.
    GUI.enabled=state.CanEditShortcuts&&(!bindings.Capturing||bindings.CapturingAction==i);
-   if(Button(600,y-1,74,textH,bindings.CapturingAction==i?"取消":"修改"))Emit(send,bindings.CapturingAction==i?PracticeCommandType.CancelKeyCapture:PracticeCommandType.BeginKeyCapture,i);
+   if(Button(600,y-1,74,textH,bindings.CapturingAction==i?"取消":"修改"))Emit(send,bindings.CapturingAction==i?PracticeCommandType.CancelShortcutCapture:PracticeCommandType.BeginShortcutCapture,i);
    // The first three shortcuts are required and cannot be cleared. Clear is also off when the
    // action is unbound (Key 0) or a capture is running.
    GUI.enabled=canEdit&&i>=3&&bindings.Binding(i).Key!=0;

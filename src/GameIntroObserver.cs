@@ -8,7 +8,7 @@ namespace InFalsusPractice;
 public sealed class GameIntroObserver {
     bool _finished;
     nint _scenePointer;
-    public void Reset() { _finished = false; _scenePointer = nint.Zero; }
+    public void Reset() { _finished = false; _scenePointer = IntPtr.Zero; }
     /// <summary>
     /// A missing or inactive scene always counts as waiting.
     /// </summary>

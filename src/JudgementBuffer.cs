@@ -3,6 +3,25 @@ using System.Runtime.InteropServices;
 
 namespace InFalsusPractice;
 
+/// <summary>
+/// An in-place view of the game's 40-byte native judgement record.
+/// </summary>
+[StructLayout(LayoutKind.Explicit, Size = 40)]
+public struct JudgementRecord
+{
+    [FieldOffset(0)]
+    public int Id;
+
+    [FieldOffset(8)]
+    public double AbsoluteMs;
+
+    [FieldOffset(24)]
+    public byte Result;
+
+    [FieldOffset(25)]
+    public byte Finalized;
+}
+
 public static class JudgementBuffer
 {
     public static unsafe int Reset(

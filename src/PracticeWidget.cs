@@ -361,7 +361,7 @@ namespace InFalsusPractice
                 while (style.fontSize > minimum &&
                     style.CalcHeight(FitContent, width) > height) style.fontSize--;
             }
-            else if (LocalText.Language != default(AppLanguage))
+            else if (LocalText.Language != default(UiLanguage))
             {
                 while (style.fontSize > minimum && style.CalcSize(FitContent).x > width)
                     style.fontSize--;
@@ -595,7 +595,7 @@ namespace InFalsusPractice
                     texture.LoadRawTextureData((IntPtr)source, checked(count * 4));
                 // makeNoLongerReadable frees the CPU copy, so these textures cannot be read back
                 // or edited afterwards.
-                texture.Apply(mipChain: false, makeNoLongerReadable: true);
+                texture.Apply(false, makeNoLongerReadable: true);
                 return texture;
             }
             catch

@@ -1,5 +1,17 @@
 namespace InFalsusPractice;
 
+public interface IPreviewSelection
+{
+    ProjectionSelectionMode Mode { get; }
+    double? SelectedTime { get; }
+    bool ConfirmPending { get; }
+    void Browse(double time);
+    void Cancel();
+    void SelectMode(ProjectionSelectionMode mode);
+    double PointerTime(double playback, double duration);
+    bool TryConfirm(out double target);
+}
+
 /// <summary>
 /// A review-only time selection. It deliberately does not know about music or
 /// objects and owns no resources: confirmation merely exposes a target for the

@@ -1,0 +1,6 @@
+namespace InFalsusPractice;
+
+public sealed partial class GameTransport{
+ void LockAudio(){}
+ void UnlockAudio(){}
+}
