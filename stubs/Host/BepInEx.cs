@@ -58,9 +58,10 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public abstract object BoxedValue { get; set; }
         public abstract Type SettingType { get; }
+        public static string Serialize(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
         public string SerializedValue
         {
-            get => BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture) ?? "";
+            get => Serialize(BoxedValue);
             set { try { BoxedValue = SettingType == typeof(bool) ? bool.Parse(value.Trim()) : Convert.ChangeType(value.Trim(), SettingType, CultureInfo.InvariantCulture); } catch (FormatException) { } }
         }
     }
@@ -122,7 +123,7 @@ namespace BepInEx.Configuration
         {
             var text = new StringBuilder();
             var bound = entries.Select(e => (e.Section, e.Key)).ToHashSet();
-            var values = entries.Select(e => (e.Section, e.Key, e.SerializedValue, e.Description, e.SettingType.Name, Default: Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture)))
+            var values = entries.Select(e => (e.Section, e.Key, e.SerializedValue, e.Description, e.SettingType.Name, Default: ConfigEntryBase.Serialize(e.DefaultValue)))
                 .Concat(stored.Where(s => !bound.Contains(s.Key)).Select(s => (Section: s.Key.Item1, Key: s.Key.Item2, SerializedValue: s.Value, Description: (string)null, Name: (string)null, Default: (string)null)));
             foreach (var section in values.GroupBy(v => v.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {

@@ -3,6 +3,7 @@
 // the plug-in reads and writes, each a plain field, list or clock. Types that the plug-in reaches only
 // through members have plain names here, in ifapp.Game.Runtime.
 using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using ifapp.Game.Runtime;
 using UnityEngine;
@@ -63,6 +64,12 @@ namespace ifapp.Game.Scenes
 
     public sealed class ResultsScene : MonoBehaviour
     {
+        public GameScene From;
+        /// <summary>The results screen's frame.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Refresh() { }
+        public void Update() => Refresh();
+        /// <summary>Leaves the results screen.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Close() { gameObject.active = false; Destroy(this); }
         public UIButton quitButton { get; set; }
         public UIButton retryButton { get; set; }
         public ResultsJacketContainer resultsJacketContainer { get; set; }
@@ -92,6 +99,35 @@ namespace ifapp.Game.Scenes
         public int FeedbackSyncs;
         /// <summary>Re-syncs the judgement display with the chart clock.</summary>
         public void _sk() => FeedbackSyncs++;
+        public Chart Chart;
+        public double StateSince = ifapp.NativeTime.NativeStopwatch.GetTimestamp();
+        double Since => (double)(ifapp.NativeTime.NativeStopwatch.GetTimestamp() - StateSince) / ifapp.NativeTime.NativeStopwatch.Frequency;
+        void Enter(_nB state) { _lN = state; StateSince = ifapp.NativeTime.NativeStopwatch.GetTimestamp(); }
+        /// <summary>The scene starts a run (and starts it again on a retry).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void BeginRun() => Enter(_nB.Loading);
+        /// <summary>The scene is torn down.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Leave() { _gN?.Stop(); gameObject.active = false; Destroy(this); if (_xn == this) _xn = null; }
+        /// <summary>
+        /// The game's frame: loading, intro and ready each last a moment, then the song plays until
+        /// the chart's end, and a moment after the end the scene is left for the results.
+        /// </summary>
+        public void Update()
+        {
+            switch (_lN)
+            {
+                case _nB.Loading when Since > 0.2: Enter(_nB.Intro); break;
+                case _nB.Intro when Since > 0.2: Enter(_nB.Ready); break;
+                case _nB.Ready when Since > 0.2: _gN.Command(0, 1, true); Enter(_nB._AA); break;
+                case _nB._AA:
+                    _DN.Advance();
+                    _DN.ScanJudgements();
+                    _DN.SettleJudgements();
+                    track.Advance(_DN._WEA);
+                    if (_DN._WEA >= Chart.Length) Enter(_nB.Ended);
+                    break;
+                case _nB.Ended when Since > 1.0: Leave(); Song.ShowResults(this); break;
+            }
+        }
         public StartingOverlayContainer startingConflictOverlayContainer { get; set; }
         public StartingOverlayContainer startingMeditationOverlayContainer { get; set; }
         public IntroHandPopupContainer introHandPopupContainer { get; set; }
@@ -175,6 +211,8 @@ namespace ifapp.Game.Runtime
         public double ChartTime;
         /// <summary>Re-positions the note field at a chart time in seconds.</summary>
         public void _CBA(double chartTime) => ChartTime = chartTime;
+        /// <summary>The track's frame: the note field follows the chart clock.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Advance(double chartTime) => ChartTime = chartTime;
     }
 
     public sealed class PauseLayer : MonoBehaviour
@@ -182,6 +220,35 @@ namespace ifapp.Game.Runtime
         public UIButton resumeButton { get; set; }
         public UIButton replayButton { get; set; }
         public UIButton quitButton { get; set; }
+        /// <summary>The pause menu's resume button: the menu closes and play goes on.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ResumeClicked() { enabled = false; var scene = transform.parent?.gameObject.components.OfType<ifapp.Game.Scenes.GameScene>().FirstOrDefault(); scene?._gN.Command(scene._gN._miA(), 1, true); }
+    }
+
+    /// <summary>The game's own screenshot: a routine that runs a step a frame, then finishes; it can fail.</summary>
+    public sealed class ScreenshotTaker : MonoBehaviour
+    {
+        System.Collections.IEnumerator routine;
+        public bool Fail;
+        public int Taken;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Capture() => routine = Steps();
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public System.Collections.IEnumerator Steps()
+        {
+            yield return null;
+            if (Fail) throw new IOException("screenshot could not be written");
+            Taken++;
+            yield return null;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Finished() { }
+        public void Update()
+        {
+            if (routine == null) return;
+            bool more;
+            try { more = routine.MoveNext(); }
+            catch (IOException) { routine = null; return; }
+            if (!more) { routine = null; Finished(); }
+        }
     }
 
     public sealed class StartingOverlayContainer : MonoBehaviour
@@ -328,6 +395,27 @@ namespace _E
         public _J._gg _xEA { get; set; }
         public JudgementQueue _PEA { get; set; } = new();
         public int Rebuilds;
+        public ifapp.Game.Scenes.GameScene Scene;
+        /// <summary>The gameplay frame: the chart clock follows the audio plus the judgement offset.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Advance() { _WEA = Scene._gN._miA() + _VEA * .001; _xEA = new _J._gg { _hwA = ifapp.NativeTime.NativeStopwatch.GetTimestamp() }; }
+        /// <summary>Judges every note whose time has come, with the grade and offset the chart gives the player.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ScanJudgements()
+        {
+            var chart = ifapp.Game.LogicalNotePlayer._Qe._ve;
+            Span<_K._cH> records = new Il2CppStructArray<_K._cH>(chart._cd._object.Pointer);
+            var rows = Scene.Chart.Notes;
+            for (int i = 0; i < chart._Dd; i++)
+            {
+                ref var record = ref records[chart._cd._index + i];
+                if (record.Finalized != 0 || rows[i].Start * 1000 + rows[i].OffsetMs > _WEA * 1000) continue;
+                record.Result = rows[i].Grade; record.OffsetMs = rows[i].OffsetMs; record.Finalized = 1;
+                _UEA._CCb++;
+            }
+        }
+        /// <summary>Settles the frame's judgements (score, combo).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SettleJudgements() { }
         /// <summary>Rebuilds the play state (actors, events) for a new position.</summary>
         public void _sz(object a, ref object b, bool c, object d, object e, _K._ph f, _K._ph g, SceneEventList h)
         {
@@ -348,19 +436,47 @@ namespace _J
     using ifapp.Game.Runtime;
 
     /// <summary>The music object: requested clock state, native cache, stream and signal.</summary>
-    public sealed class _Dg : Il2CppSystem.Object
+    public sealed unsafe class _Dg : Il2CppSystem.Object
     {
         public enum _eg { None = 0, _hA = 1, _iA = 2 }
+        /// <summary>The native offset of the clock lock field; its lock word (0 free, 1 held) is one pointer further.</summary>
+        public const int LockFieldOffset = 24;
+        static readonly IntPtr NativeFieldInfoPtr__fvA = IL2CPP.RegisterField(typeof(_Dg), "_fvA", LockFieldOffset);
+        int* LockWord => (int*)(Pointer + LockFieldOffset + IntPtr.Size);
+        public void Lock() { while (Interlocked.CompareExchange(ref *LockWord, 1, 0) != 0) Thread.Yield(); }
+        public void Unlock() => Volatile.Write(ref *LockWord, 0);
         public bool Ready = true;
         public bool _GiA() => Ready;
-        public double Position;
-        public double _miA() => Position;
-        public bool Playing;
-        public bool _IiA() => Playing;
+        /// <summary>The audio position in seconds, from the state the audio thread last took.</summary>
+        public double _miA()
+        {
+            var state = _DvA;
+            if (state._hvA != _eg._iA) return state._ivA;
+            long elapsed = Math.Max(0, ifapp.NativeTime.NativeStopwatch.GetTimestamp() - state._HvA._hwA);
+            return state._ivA + (double)elapsed / ifapp.NativeTime.NativeStopwatch.Frequency * state._IvA;
+        }
+        public bool _IiA() => _DvA._hvA == _eg._iA;
         public AudioStream _bvA { get; set; } = new();
         public AudioClockState _dvA { get; set; }
-        public AudioClockState _DvA { get; set; }
+        readonly object cache = new();
+        AudioClockState taken;
+        public AudioClockState _DvA { get { lock (cache) return taken; } private set { lock (cache) taken = value; } }
         public AudioSignal _cvA { get; set; } = new();
+        volatile bool running = true;
+        /// <summary>The audio thread takes each new command state under the lock when woken.</summary>
+        public _Dg()
+        {
+            new Thread(() => { while (running) { _cvA.Event.WaitOne(5); Lock(); var state = _dvA; Unlock(); _DvA = state; } }) { IsBackground = true, Name = "Game audio" }.Start();
+        }
+        /// <summary>The game's own command: play (or hold) from an audio position at a speed, from now.</summary>
+        public void Command(double position, float speed, bool play)
+        {
+            Lock();
+            try { _dvA = new AudioClockState { _hvA = play ? _eg._iA : _eg._hA, _ivA = position, _IvA = speed, _HvA = new _gg { _hwA = ifapp.NativeTime.NativeStopwatch.GetTimestamp() } }; }
+            finally { Unlock(); }
+            _cvA.Set();
+        }
+        public void Stop() => running = false;
     }
 
     /// <summary>An anchor timestamp on the native stopwatch.</summary>

@@ -17,12 +17,15 @@ namespace UnityEngine
             catch (TargetInvocationException error) { Console.WriteLine($"[Error  :     Unity] {component.GetType().Name}.{message}: {error.InnerException}"); }
         }
         static Component[] Live() { lock (components) return components.Where(c => c is not Behaviour b || b.isActiveAndEnabled).ToArray(); }
+        /// <summary>Where the mouse is; the Repaint of each frame carries it.</summary>
+        public static Vector2 Mouse;
         /// <summary>One frame: Awake for new components, Update, then each queued event and a Repaint through OnGUI.</summary>
         public static void Frame(IEnumerable<Event> events = null)
         {
+            lock (components) components.RemoveAll(c => c.destroyed);
             foreach (var component in Live()) if (awake.Add(component)) Call(component, "Awake");
             foreach (var component in Live()) Call(component, "Update");
-            foreach (var e in (events ?? Enumerable.Empty<Event>()).Append(new Event { type = EventType.Repaint }))
+            foreach (var e in (events ?? Enumerable.Empty<Event>()).Append(new Event { type = EventType.Repaint, mousePosition = Mouse }))
             {
                 if (e.type == EventType.Repaint) GUI.Drawn.Clear();
                 foreach (var component in Live())

@@ -1,0 +1,134 @@
+// Stand-in for the game's song flow: not the real game. It reads a plain chart file, builds the song
+// scene with its audio clock, play controller, track and chart player the way the plug-in reads them,
+// and opens the results scene after the song's end.
+using System.Globalization;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using ifapp.Game.Scenes;
+using UnityEngine;
+
+namespace ifapp.Game.Runtime
+{
+    /// <summary>One note of a chart file and the judgement the simulated player gets on it.</summary>
+    public sealed record ChartNote(double Start, double End, NoteType Kind, NoteSide Side, float X, float Width, byte Grade, double OffsetMs);
+
+    /// <summary>
+    /// A chart file: "title T", "key BASE DIFFICULTY", "length SECONDS", "bpm SECONDS BPM BEATS" (the first
+    /// is the header, later ones change the measure), and one note a line:
+    /// "START END KIND SIDE X WIDTH GRADE OFFSET_MS", where KIND is tap/hold/flick/sky, SIDE
+    /// floor/left/right/air, and GRADE exact/small-early/small-late/near-early/near-late/break.
+    /// '#' starts a comment.
+    /// </summary>
+    public sealed class Chart
+    {
+        public string Title = "", BaseName = "";
+        public Difficulty Difficulty;
+        public double Length;
+        public readonly List<(double Time, double Bpm, double Beats)> Tempo = new();
+        public readonly List<ChartNote> Notes = new();
+        static readonly string[] Grades = { "none", "break", "near-early", "near-late", "small-early", "small-late", "exact" };
+
+        public static Chart Read(string path)
+        {
+            var chart = new Chart();
+            int number = 0;
+            foreach (var raw in File.ReadAllLines(path))
+            {
+                number++;
+                var line = raw.Split('#')[0].Trim();
+                if (line.Length == 0) continue;
+                var part = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                double D(int i) => double.Parse(part[i], CultureInfo.InvariantCulture);
+                try
+                {
+                    switch (part[0])
+                    {
+                        case "title": chart.Title = line[5..].Trim(); break;
+                        case "key": chart.BaseName = part[1]; chart.Difficulty = (Difficulty)int.Parse(part[2], CultureInfo.InvariantCulture); break;
+                        case "length": chart.Length = D(1); break;
+                        case "bpm": chart.Tempo.Add((D(1), D(2), D(3))); break;
+                        default:
+                            var kind = Enum.Parse<NoteType>(part[2], true);
+                            var side = part[3] switch { "floor" => NoteSide.Floor, "left" => NoteSide.LeftSide, "right" => NoteSide.RightSide, "air" => NoteSide.Air, _ => throw new FormatException("side " + part[3]) };
+                            int grade = Array.IndexOf(Grades, part[6]);
+                            if (grade < 0) throw new FormatException("grade " + part[6]);
+                            chart.Notes.Add(new ChartNote(D(0), D(1), kind, side, (float)D(4), (float)D(5), (byte)grade, D(7)));
+                            break;
+                    }
+                }
+                catch (Exception error) when (error is FormatException or IndexOutOfRangeException or ArgumentException)
+                { throw new FormatException($"{path}:{number}: {error.Message}"); }
+            }
+            if (chart.Tempo.Count == 0) chart.Tempo.Add((0, 120, 4));
+            chart.Notes.Sort((a, b) => a.Start.CompareTo(b.Start));
+            return chart;
+        }
+    }
+
+    public static class Song
+    {
+        /// <summary>Opens a song scene for a chart file, as the game does when a song is chosen.</summary>
+        public static GameScene Open(string chartPath)
+        {
+            var chart = Chart.Read(chartPath);
+            var scene = new GameObject("GameScene").AddComponent<GameScene>();
+            scene.Chart = chart;
+            scene._gN = new _J._Dg();
+            scene.track = new TrackView();
+            var pause = new GameObject("PauseLayer");
+            pause.transform.SetParent(scene.transform);
+            scene.pauseLayer = pause.AddComponent<PauseLayer>();
+            scene.pauseLayer.enabled = false;
+            var core = new PlayCore { _BCb = new Il2CppSystem.Object(), _bCb = new Il2CppSystem.Object(), _Zcb = new Il2CppSystem.Object(), _Ycb = Actor(), _zcb = Actor(), _cCb = chart.Notes.Count };
+            GameScene._DN = new _E._VD { _UEA = core, Scene = scene };
+            GameScene._dN = new GameContext { _LYA = new Data.SongInfo { BaseName = chart.BaseName }, _mYA = chart.Difficulty };
+            LogicalNotePlayer._Qe = Player(chart);
+            GameScene._xn = scene;
+            scene.BeginRun();
+            return scene;
+        }
+
+        static _K._ph Actor() => new() { _hBb = new Il2CppStructArray<Data.CardInstance>(new[] { new Data.CardInstance { Id = 1 }, new Data.CardInstance { Id = 2 } }) };
+
+        static _b._BA Position(NoteSide side, float value) => side == NoteSide.Floor ? new _b._BA { _KD = (int)value, _lD = 1 } : new _b._BA { _LD = value };
+
+        /// <summary>The chart player: the chart tuple, the note group and the native judgement array (one record a note).</summary>
+        static LogicalNotePlayer Player(Chart chart)
+        {
+            var notes = new Il2CppSystem.Collections.Generic.List<_b._fA>();
+            var records = new Il2CppStructArray<_K._cH>(chart.Notes.Count);
+            var runtime = new _b._T { _Dd = chart.Notes.Count };
+            var owner = new Il2CppSystem.Object(records.Pointer);
+            for (int i = 0; i < chart.Notes.Count; i++)
+            {
+                var n = chart.Notes[i];
+                notes.Add(new _b._fA { _Ae = n.Side, _be = n.Kind, _Ce = Position(n.Side, n.X), _de = Position(n.Side, n.X), _De = Position(n.Side, n.Width), _ee = Position(n.Side, n.Width), _Be = n.Start * 1000, _ce = n.End * 1000, _ZD = i + 1, _ge = -1 });
+                records[i] = new _K._cH { Id = i, Note = i, AbsoluteMs = n.Start * 1000 };
+                runtime._XC[i + 1] = new Il2CppSystem.Memory<_K._cH> { _object = owner, _index = i, _length = 1 };
+            }
+            runtime._cd = new Il2CppSystem.Memory<_K._cH> { _object = owner, _index = 0, _length = chart.Notes.Count };
+            var group = new Il2CppStructArray<_b._fA>(chart.Notes.Count);
+            for (int i = 0; i < notes.Count; i++) group[i] = notes[i];
+            runtime._vC[0] = new NoteGroup { _ye = group, _ze = notes.Count };
+            var changes = new Il2CppSystem.Collections.Generic.List<TimingChange>();
+            foreach (var (time, bpm, beats) in chart.Tempo.Skip(1))
+                changes.Add(new TimingChange { _UD = TimingChangeType.Measure, _uD = time * 1000, _wD = bpm, _WD = beats });
+            var header = new _b._t { Bpm = (float)chart.Tempo[0].Bpm, BeatsPerMeasure = (float)chart.Tempo[0].Beats };
+            var player = new GameObject("LogicalNotePlayer").AddComponent<LogicalNotePlayer>();
+            player.Chart = new(header, notes, changes);
+            player._ve = runtime;
+            player.LengthMs = chart.Length * 1000;
+            return player;
+        }
+
+        /// <summary>The results scene that follows a song.</summary>
+        public static ResultsScene ShowResults(GameScene from)
+        {
+            var results = new GameObject("ResultsScene").AddComponent<ResultsScene>();
+            results.From = from;
+            Current = results;
+            return results;
+        }
+
+        public static ResultsScene Current { get; private set; }
+    }
+}
