@@ -27,6 +27,7 @@ namespace ifapp.Game.Data
 
     public struct CardInstance { public int Id; public int Level; }
 
+    /// <summary>The saved results; its native TryUpdate (see Saves) stores a run's result.</summary>
     public sealed class GameResultsV4 : Il2CppSystem.Object
     {
         public GameResultsV4() { }
@@ -35,6 +36,7 @@ namespace ifapp.Game.Data
         public long GetUpdateId() => Find(Pointer) is GameResultsV4 known ? known.UpdateId : UpdateId;
     }
 
+    /// <summary>The encounter (battle) results; its native UpdateEncounterResult stores a run's encounter.</summary>
     public sealed class EncounterResults : Il2CppSystem.Object { }
 }
 
@@ -103,6 +105,11 @@ namespace ifapp.Game.Scenes
         public double StateSince = ifapp.NativeTime.NativeStopwatch.GetTimestamp();
         double Since => (double)(ifapp.NativeTime.NativeStopwatch.GetTimestamp() - StateSince) / ifapp.NativeTime.NativeStopwatch.Frequency;
         void Enter(_nB state) { _lN = state; StateSince = ifapp.NativeTime.NativeStopwatch.GetTimestamp(); }
+        long resumeAt;
+        /// <summary>The game's pause menu opens and the music holds.</summary>
+        public void OpenPause() { if (_lN != _nB._AA || pauseLayer.enabled) return; pauseLayer.enabled = true; _gN.Hold(); }
+        /// <summary>After the resume button, a short transition (_jN) runs before the music goes on.</summary>
+        public void BeginResume() { _jN = new Il2CppSystem.Object(); resumeAt = ifapp.NativeTime.NativeStopwatch.GetTimestamp() + ifapp.NativeTime.NativeStopwatch.Frequency / 2; }
         /// <summary>The scene starts a run (and starts it again on a retry).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)] public void BeginRun() => Enter(_nB.Loading);
         /// <summary>The scene is torn down.</summary>
@@ -118,12 +125,16 @@ namespace ifapp.Game.Scenes
                 case _nB.Loading when Since > 0.2: Enter(_nB.Intro); break;
                 case _nB.Intro when Since > 0.2: Enter(_nB.Ready); break;
                 case _nB.Ready when Since > 0.2: _gN.Command(0, 1, true); Enter(_nB._AA); break;
+                case _nB._AA when pauseLayer.enabled: break;
+                case _nB._AA when _jN != null:
+                    if (ifapp.NativeTime.NativeStopwatch.GetTimestamp() >= resumeAt) { _jN = null; _gN.Resume(); }
+                    break;
                 case _nB._AA:
                     _DN.Advance();
                     _DN.ScanJudgements();
                     _DN.SettleJudgements();
                     track.Advance(_DN._WEA);
-                    if (_DN._WEA >= Chart.Length) Enter(_nB.Ended);
+                    if (_DN._WEA >= Chart.Length) { Enter(_nB.Ended); _gN.Hold(); Saves.Save(this); }
                     break;
                 case _nB.Ended when Since > 1.0: Leave(); Song.ShowResults(this); break;
             }
@@ -222,7 +233,7 @@ namespace ifapp.Game.Runtime
         public UIButton quitButton { get; set; }
         /// <summary>The pause menu's resume button: the menu closes and play goes on.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ResumeClicked() { enabled = false; var scene = transform.parent?.gameObject.components.OfType<ifapp.Game.Scenes.GameScene>().FirstOrDefault(); scene?._gN.Command(scene._gN._miA(), 1, true); }
+        public void ResumeClicked() { if (!enabled) return; enabled = false; transform.parent?.gameObject.components.OfType<ifapp.Game.Scenes.GameScene>().FirstOrDefault()?.BeginResume(); }
     }
 
     /// <summary>The game's own screenshot: a routine that runs a step a frame, then finishes; it can fail.</summary>
@@ -466,16 +477,28 @@ namespace _J
         /// <summary>The audio thread takes each new command state under the lock when woken.</summary>
         public _Dg()
         {
-            new Thread(() => { while (running) { _cvA.Event.WaitOne(5); Lock(); var state = _dvA; Unlock(); _DvA = state; } }) { IsBackground = true, Name = "Game audio" }.Start();
+            new Thread(() =>
+            {
+                while (running)
+                {
+                    _cvA.Event.WaitOne(5); Lock(); var state = _dvA; Unlock(); _DvA = state;
+                    if (_bvA._iwA._rUA != IntPtr.Zero) *(int*)_bvA._iwA._rUA = state._hvA == _eg._iA ? 0 : 1;
+                }
+            }) { IsBackground = true, Name = "Game audio" }.Start();
         }
-        /// <summary>The game's own command: play (or hold) from an audio position at a speed, from now.</summary>
-        public void Command(double position, float speed, bool play)
+        /// <summary>Holds the music where it is, keeping its speed.</summary>
+        public void Hold() { var at = _miA(); Change(state => { state._hvA = _eg._hA; state._ivA = at; return state; }); }
+        /// <summary>Plays on from where the music is held, keeping its speed.</summary>
+        public void Resume() => Change(state => { state._hvA = _eg._iA; state._HvA = new _gg { _hwA = ifapp.NativeTime.NativeStopwatch.GetTimestamp() }; return state; });
+        void Change(Func<AudioClockState, AudioClockState> change)
         {
             Lock();
-            try { _dvA = new AudioClockState { _hvA = play ? _eg._iA : _eg._hA, _ivA = position, _IvA = speed, _HvA = new _gg { _hwA = ifapp.NativeTime.NativeStopwatch.GetTimestamp() } }; }
-            finally { Unlock(); }
+            try { _dvA = change(_dvA); } finally { Unlock(); }
             _cvA.Set();
         }
+        /// <summary>The game's own command: play (or hold) from an audio position at a speed, from now.</summary>
+        public void Command(double position, float speed, bool play) =>
+            Change(_ => new AudioClockState { _hvA = play ? _eg._iA : _eg._hA, _ivA = position, _IvA = speed, _HvA = new _gg { _hwA = ifapp.NativeTime.NativeStopwatch.GetTimestamp() } });
         public void Stop() => running = false;
     }
 

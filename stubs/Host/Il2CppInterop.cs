@@ -212,6 +212,49 @@ namespace Il2CppInterop.Runtime.Injection
         IDetour Create<TDelegate>(IntPtr original, TDelegate target) where TDelegate : Delegate;
     }
 
+    /// <summary>
+    /// Native entry points of the game's methods: each is a small jump in executable memory to the
+    /// method's code, so that a detour can redirect every call made through the entry point.
+    /// </summary>
+    public static unsafe class NativeEntry
+    {
+        [DllImport("libc", SetLastError = true)] static extern IntPtr mmap(IntPtr address, nuint length, int protection, int flags, int fd, nint offset);
+        const int ReadWriteExecute = 7, PrivateAnonymous = 0x22;
+        static readonly int TargetOffset = RuntimeInformation.ProcessArchitecture switch
+        {
+            Architecture.Arm64 => 8,   // ldr x16, #8; br x16; .quad target
+            Architecture.X64 => 6,     // jmp [rip+0]; .quad target
+            var other => throw new PlatformNotSupportedException("native entry points on " + other)
+        };
+        public static IntPtr Create(IntPtr code)
+        {
+            var entry = mmap(IntPtr.Zero, 4096, ReadWriteExecute, PrivateAnonymous, -1, 0);
+            if (entry == new IntPtr(-1)) throw new InvalidOperationException("mmap: " + Marshal.GetLastWin32Error());
+            var bytes = (byte*)entry;
+            if (TargetOffset == 8) { *(uint*)bytes = 0x58000050; *(uint*)(bytes + 4) = 0xD61F0200; }
+            else { bytes[0] = 0xFF; bytes[1] = 0x25; *(int*)(bytes + 2) = 0; }
+            Retarget(entry, code);
+            return entry;
+        }
+        public static IntPtr Target(IntPtr entry) => Volatile.Read(ref *(IntPtr*)(entry + TargetOffset));
+        public static void Retarget(IntPtr entry, IntPtr code) => Interlocked.Exchange(ref *(IntPtr*)(entry + TargetOffset), code);
+    }
+
+    /// <summary>The loader's detour provider: a detour points an entry point at the hook; its trampoline calls the code it pointed at before.</summary>
+    public sealed class EntryDetourProvider : IDetourProvider
+    {
+        public IDetour Create<TDelegate>(IntPtr original, TDelegate target) where TDelegate : Delegate => new EntryDetour(original, target);
+
+        sealed class EntryDetour : IDetour
+        {
+            readonly IntPtr entry, code;
+            readonly Delegate hook;
+            public EntryDetour(IntPtr entry, Delegate hook) { this.entry = entry; this.hook = hook; code = NativeEntry.Target(entry); }
+            public void Apply() => NativeEntry.Retarget(entry, Marshal.GetFunctionPointerForDelegate(hook));
+            public T GenerateTrampoline<T>() where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(code);
+        }
+    }
+
     public static class ClassInjector
     {
         public static readonly HashSet<Type> Registered = new();
@@ -226,6 +269,6 @@ namespace Il2CppInterop.Runtime.Startup
     public sealed class Il2CppInteropRuntime
     {
         public static Il2CppInteropRuntime Instance { get; } = new();
-        public IDetourProvider DetourProvider { get; set; }
+        public IDetourProvider DetourProvider { get; set; } = new EntryDetourProvider();
     }
 }

@@ -16,11 +16,18 @@ namespace ifapp.Game.Runtime
     {
         [DllImport("user32.dll")] static extern void StandInHoldKey(int key, int down);
 
-        /// <summary>The loader's part: the game folder, then the [BepInPlugin] class of the assembly, made and loaded.</summary>
+        /// <summary>
+        /// The game starts (its native save methods, its FMOD library in the game folder), then the
+        /// loader's part: the [BepInPlugin] class of the assembly, made and loaded.
+        /// </summary>
         public static BasePlugin LoadPlugin(string gameRoot, string assemblyPath)
         {
             Paths.GameRootPath = Path.GetFullPath(gameRoot);
             Directory.CreateDirectory(Paths.ConfigPath);
+            var fmod = Path.Combine(Paths.GameRootPath, "infalsus_Data", "Plugins", "x86_64");
+            Directory.CreateDirectory(fmod);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "fmodstudio.dll"), Path.Combine(fmod, "fmodstudio.dll"), true);
+            Saves.Register();
             var type = Assembly.LoadFrom(assemblyPath).GetTypes().First(t => typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
             var plugin = (BasePlugin)Activator.CreateInstance(type)!;
             plugin.Load();
@@ -64,10 +71,10 @@ namespace ifapp.Game.Runtime
             Wait(0.05);
         }
 
-        /// <summary>Clicks the centre of the control last drawn with that text; false when none is on screen.</summary>
+        /// <summary>Clicks the centre of the control last drawn with that text (or, failing that, starting with it); false when none is on screen.</summary>
         public static bool Click(string text)
         {
-            var found = GUI.Drawn.LastOrDefault(d => d.Text == text);
+            var found = GUI.Drawn.LastOrDefault(d => d.Text == text) ?? GUI.Drawn.LastOrDefault(d => d.Text != null && d.Text.StartsWith(text, StringComparison.Ordinal));
             if (found == null) return false;
             Click(found.Rect.x + found.Rect.width / 2, found.Rect.y + found.Rect.height / 2);
             return true;
@@ -79,6 +86,12 @@ namespace ifapp.Game.Runtime
             GameLoop.Frame(new[] { new Event { type = EventType.ScrollWheel, mousePosition = GameLoop.Mouse, delta = new Vector2(0, notches * 3) } });
             Wait(0.05);
         }
+
+        /// <summary>Opens the game's pause menu.</summary>
+        public static void Pause() { GameScene._xn?.OpenPause(); Wait(0.05); }
+
+        /// <summary>Presses the pause menu's resume button.</summary>
+        public static void Resume() { GameScene._xn?.pauseLayer.ResumeClicked(); Wait(0.05); }
 
         static string R(Rect r) => string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0}, {2:0} x {3:0})", r.x, r.y, r.width, r.height);
 
@@ -92,15 +105,32 @@ namespace ifapp.Game.Runtime
             return text.ToString();
         }
 
-        /// <summary>The game's side: scene state, audio, offsets and the judgements so far.</summary>
-        public static string State()
+        /// <summary>The game's side: scene state, audio, offsets, the DSPs on the music channel, judgements and saved results.</summary>
+        public static unsafe string State()
         {
+            var text = new StringBuilder();
             var scene = GameScene._xn;
-            if (scene == null) return Song.Current != null && Song.Current.isActiveAndEnabled ? "scene: results\n" : "scene: none\n";
-            var audio = scene._gN; var clock = audio._DvA; var controller = GameScene._DN;
-            return string.Format(CultureInfo.InvariantCulture,
-                "scene: song {0} state {1}\naudio: position {2:0.000} s, speed {3:0.00}, {4}\nchart: time {5:0.000} s, judgement offset {6} ms, track offset {7} ms\njudged: {8} of {9}\n",
-                scene.Chart.BaseName, (int)scene._lN, audio._miA(), clock._IvA, audio._IiA() ? "playing" : "paused", controller._WEA, controller._VEA, scene.track._rnA, controller._UEA._CCb, controller._UEA._cCb);
+            if (scene == null) text.Append(Song.Current != null && Song.Current.isActiveAndEnabled ? "scene: results\n" : "scene: none\n");
+            else
+            {
+                var audio = scene._gN; var clock = audio._DvA; var controller = GameScene._DN;
+                text.AppendFormat(CultureInfo.InvariantCulture,
+                    "scene: song {0} state {1}{2}\naudio: position {3:0.000} s, speed {4:0.00}, {5}\nchart: time {6:0.000} s, judgement offset {7} ms, track offset {8} ms, hard fail {9}\njudged: {10} of {11}\n",
+                    scene.Chart.BaseName, (int)scene._lN, scene.pauseLayer.enabled ? ", pause menu open" : "", audio._miA(), clock._IvA, audio._IiA() ? "playing" : "paused",
+                    controller._WEA, controller._VEA, scene.track._rnA, controller._UEA._aCb ? "on" : "off", controller._UEA._CCb, controller._UEA._cCb);
+                // The channel block: paused, DSP count, then the DSPs (type, resets, eight parameters).
+                var channel = (byte*)audio._bvA._iwA._rUA;
+                int count = *(int*)(channel + 4);
+                text.Append("channel DSPs: ").Append(count == 0 ? "none" : "").Append('\n');
+                for (int i = 0; i < count; i++)
+                {
+                    var dsp = *(byte**)(channel + 8 + i * IntPtr.Size);
+                    var parameters = (float*)(dsp + 8);
+                    text.AppendFormat(CultureInfo.InvariantCulture, "  type {0}{1}: pitch {2:0.0000}, fft {3}\n", *(int*)dsp, *(int*)dsp == 13 ? " (pitch shift)" : "", parameters[0], parameters[1]);
+                }
+            }
+            lock (Saves.Saved) text.Append("saved: ").Append(Saves.Saved.Count == 0 ? "nothing" : string.Join("; ", Saves.Saved)).Append('\n');
+            return text.ToString();
         }
     }
 }

@@ -2,6 +2,11 @@
 // scene with its audio clock, play controller, track and chart player the way the plug-in reads them,
 // and opens the results scene after the song's end.
 using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using ifapp.Game.Scenes;
 using UnityEngine;
@@ -13,7 +18,8 @@ namespace ifapp.Game.Runtime
 
     /// <summary>
     /// A chart file: "title T", "key BASE DIFFICULTY", "length SECONDS", "bpm SECONDS BPM BEATS" (the first
-    /// is the header, later ones change the measure), and one note a line:
+    /// is the header, later ones change the measure), the player's settings "offsets JUDGEMENT_MS
+    /// TRACK_MS" and "hardfail", and one note a line:
     /// "START END KIND SIDE X WIDTH GRADE OFFSET_MS", where KIND is tap/hold/flick/sky, SIDE
     /// floor/left/right/air, and GRADE exact/small-early/small-late/near-early/near-late/break.
     /// '#' starts a comment.
@@ -23,6 +29,8 @@ namespace ifapp.Game.Runtime
         public string Title = "", BaseName = "";
         public Difficulty Difficulty;
         public double Length;
+        public int JudgementOffset, TrackOffset;
+        public bool HardFail;
         public readonly List<(double Time, double Bpm, double Beats)> Tempo = new();
         public readonly List<ChartNote> Notes = new();
         static readonly string[] Grades = { "none", "break", "near-early", "near-late", "small-early", "small-late", "exact" };
@@ -46,6 +54,8 @@ namespace ifapp.Game.Runtime
                         case "key": chart.BaseName = part[1]; chart.Difficulty = (Difficulty)int.Parse(part[2], CultureInfo.InvariantCulture); break;
                         case "length": chart.Length = D(1); break;
                         case "bpm": chart.Tempo.Add((D(1), D(2), D(3))); break;
+                        case "offsets": chart.JudgementOffset = (int)D(1); chart.TrackOffset = (int)D(2); break;
+                        case "hardfail": chart.HardFail = true; break;
                         default:
                             var kind = Enum.Parse<NoteType>(part[2], true);
                             var side = part[3] switch { "floor" => NoteSide.Floor, "left" => NoteSide.LeftSide, "right" => NoteSide.RightSide, "air" => NoteSide.Air, _ => throw new FormatException("side " + part[3]) };
@@ -73,19 +83,26 @@ namespace ifapp.Game.Runtime
             var scene = new GameObject("GameScene").AddComponent<GameScene>();
             scene.Chart = chart;
             scene._gN = new _J._Dg();
-            scene.track = new TrackView();
+            scene._gN._bvA._iwA._rUA = Block(8 + 16 * IntPtr.Size);
+            var system = Block(8);
+            Marshal.WriteInt32(system, 48000); Marshal.WriteInt32(system, 4, 3);
+            _J._IF._ZSA = new FmodSystem { handle = system };
+            scene.track = new TrackView { _rnA = chart.TrackOffset };
             var pause = new GameObject("PauseLayer");
             pause.transform.SetParent(scene.transform);
             scene.pauseLayer = pause.AddComponent<PauseLayer>();
             scene.pauseLayer.enabled = false;
-            var core = new PlayCore { _BCb = new Il2CppSystem.Object(), _bCb = new Il2CppSystem.Object(), _Zcb = new Il2CppSystem.Object(), _Ycb = Actor(), _zcb = Actor(), _cCb = chart.Notes.Count };
-            GameScene._DN = new _E._VD { _UEA = core, Scene = scene };
+            var core = new PlayCore { _BCb = new Il2CppSystem.Object(), _bCb = new Il2CppSystem.Object(), _Zcb = new Il2CppSystem.Object(), _Ycb = Actor(), _zcb = Actor(), _cCb = chart.Notes.Count, _aCb = chart.HardFail };
+            GameScene._DN = new _E._VD { _UEA = core, Scene = scene, _VEA = chart.JudgementOffset };
             GameScene._dN = new GameContext { _LYA = new Data.SongInfo { BaseName = chart.BaseName }, _mYA = chart.Difficulty };
             LogicalNotePlayer._Qe = Player(chart);
             GameScene._xn = scene;
             scene.BeginRun();
             return scene;
         }
+
+        /// <summary>A zeroed native block the game owns (FMOD's system and channel).</summary>
+        static IntPtr Block(int size) { var block = Marshal.AllocHGlobal(size); for (int i = 0; i < size; i++) Marshal.WriteByte(block, i, 0); return block; }
 
         static _K._ph Actor() => new() { _hBb = new Il2CppStructArray<Data.CardInstance>(new[] { new Data.CardInstance { Id = 1 }, new Data.CardInstance { Id = 2 } }) };
 
@@ -130,5 +147,65 @@ namespace ifapp.Game.Runtime
         }
 
         public static ResultsScene Current { get; private set; }
+    }
+}
+
+namespace ifapp.Game.Runtime
+{
+    /// <summary>A run's result as the game hands it to its save methods.</summary>
+    public sealed class RunResult : Il2CppSystem.Object
+    {
+        public string Key;
+        public int Score;
+    }
+
+    /// <summary>
+    /// The game's saving of results at a song's end. TryUpdate and UpdateEncounterResult have native
+    /// entry points, registered under their classes; the game calls them through those entry points,
+    /// so that a detour on them decides what is saved.
+    /// </summary>
+    public static unsafe class Saves
+    {
+        public static readonly List<string> Saved = new();
+        public static readonly Data.GameResultsV4 Results = new();
+        public static readonly Data.EncounterResults Encounters = new();
+        static IntPtr tryUpdate, updateEncounter;
+
+        public static void Register()
+        {
+            if (tryUpdate != IntPtr.Zero) return;
+            tryUpdate = IL2CPP.RegisterMethod(typeof(Data.GameResultsV4), "TryUpdate", 3, NativeEntry.Create((IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)&TryUpdate));
+            updateEncounter = IL2CPP.RegisterMethod(typeof(Data.EncounterResults), "UpdateEncounterResult", 1, NativeEntry.Create((IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, byte>)&UpdateEncounterResult));
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int TryUpdate(IntPtr self, IntPtr song, IntPtr result, IntPtr updateId, IntPtr method)
+        {
+            var results = (Data.GameResultsV4)Il2CppObjectBase.Find(self);
+            var run = (RunResult)Il2CppObjectBase.Find(result);
+            lock (Saved) { results.UpdateId++; Saved.Add($"result {run.Key} score {run.Score} (update {results.UpdateId})"); }
+            if (updateId != IntPtr.Zero) *(long*)updateId = results.UpdateId;
+            return 1;
+        }
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static byte UpdateEncounterResult(IntPtr self, IntPtr result, IntPtr method)
+        {
+            var run = (RunResult)Il2CppObjectBase.Find(result);
+            lock (Saved) Saved.Add($"encounter {run.Key}");
+            return 1;
+        }
+
+        /// <summary>Scores the run from its judgements (Exact 100%, small Exact 90%, Near 50%) and saves it.</summary>
+        public static void Save(Scenes.GameScene scene)
+        {
+            var rows = scene.Chart.Notes;
+            double points = rows.Count == 0 ? 0 : rows.Sum(n => n.Grade switch { 6 => 1.0, 4 or 5 => 0.9, 2 or 3 => 0.5, _ => 0 }) / rows.Count;
+            var run = new RunResult { Key = scene.Chart.BaseName + ":" + (int)scene.Chart.Difficulty, Score = (int)Math.Round(points * 1_000_000) };
+            long id = 0;
+            var song = Scenes.GameScene._dN._LYA;
+            ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)Marshal.ReadIntPtr(tryUpdate))(Results.Pointer, song.Pointer, run.Pointer, (IntPtr)(&id), tryUpdate);
+            ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, byte>)Marshal.ReadIntPtr(updateEncounter))(Encounters.Pointer, run.Pointer, updateEncounter);
+        }
     }
 }

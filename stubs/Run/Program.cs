@@ -31,6 +31,8 @@ foreach (var raw in lines)
             case "wheel": Player.Wheel((float)Number(words[0]), (float)Number(words[1]), (float)Number(words[2])); break;
             case "screen": Console.Write(Player.Screen()); break;
             case "state": Console.Write(Player.State()); break;
+            case "pause": Player.Pause(); break;
+            case "resume": Player.Resume(); break;
             case "quit": return 0;
             default: Console.WriteLine("unknown command: " + part[0]); break;
         }

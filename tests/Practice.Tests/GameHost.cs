@@ -12,6 +12,7 @@ static class GameHost
     static bool loaded;
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "practice-tests-" + Environment.ProcessId);
     public static string SampleChart => Path.Combine(AppContext.BaseDirectory, "sample.chart");
+    public static string ShortChart => Path.Combine(AppContext.BaseDirectory, "short.chart");
 
     public static void Start()
     {
@@ -34,6 +35,24 @@ static class GameHost
     }
 
     public static string Log { get { lock (log) return string.Join("\n", log); } }
+
+    /// <summary>Turns practice on with F9 and opens the panel with F8.</summary>
+    public static void PracticeWithPanel() { Player.Key("F9"); Player.Key("F8"); Player.Wait(0.2); }
+
+    /// <summary>Runs frames until the condition holds, for at most the given seconds.</summary>
+    public static bool Until(Func<bool> condition, double seconds)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition()) { if (clock.Elapsed.TotalSeconds > seconds) return false; Player.Wait(0.02); }
+        return true;
+    }
+
+    /// <summary>Clicks the n-th control (from 0) drawn with that text.</summary>
+    public static void ClickNth(string text, int n)
+    {
+        var found = UnityEngine.GUI.Drawn.Where(d => d.Text == text).ElementAt(n);
+        Player.Click(found.Rect.x + found.Rect.width / 2, found.Rect.y + found.Rect.height / 2);
+    }
 
     /// <summary>Starts the README's runner in a fresh process, in a game folder of its own, with a script.</summary>
     public static string Run(string folder, params string[] script)
