@@ -124,12 +124,14 @@ namespace ifapp.Game.Scenes
             {
                 case _nB.Loading when Since > 0.2: Enter(_nB.Intro); break;
                 case _nB.Intro when Since > 0.2: Enter(_nB.Ready); break;
-                case _nB.Ready when Since > 0.2: _gN.Command(0, 1, true); Enter(_nB._AA); break;
+                case _nB.Ready when Since > 0.2: _gN.Command(0, 1, true); Enter(_nB._AA); startingConflictOverlayContainer._zmA = true; break;
                 case _nB._AA when pauseLayer.enabled: break;
                 case _nB._AA when _jN != null:
                     if (ifapp.NativeTime.NativeStopwatch.GetTimestamp() >= resumeAt) { _jN = null; _gN.Resume(); }
                     break;
                 case _nB._AA:
+                    // The opening banner shows for the first moments of play.
+                    if (Since > 0.3) startingConflictOverlayContainer._zmA = false;
                     _DN.Advance();
                     _DN.ScanJudgements();
                     _DN.SettleJudgements();
@@ -219,6 +221,9 @@ namespace ifapp.Game.Runtime
     {
         /// <summary>Visual offset in ms.</summary>
         public int _rnA { get; set; }
+        /// <summary>World points along the track's left and right outlines, from the judgement line up.</summary>
+        public Il2CppStructArray<Vector3> leftEdge { get; set; }
+        public Il2CppStructArray<Vector3> rightEdge { get; set; }
         public double ChartTime;
         /// <summary>Re-positions the note field at a chart time in seconds.</summary>
         public void _CBA(double chartTime) => ChartTime = chartTime;

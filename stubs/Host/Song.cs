@@ -92,6 +92,7 @@ namespace ifapp.Game.Runtime
             pause.transform.SetParent(scene.transform);
             scene.pauseLayer = pause.AddComponent<PauseLayer>();
             scene.pauseLayer.enabled = false;
+            Hud.Build(scene);
             var core = new PlayCore { _BCb = new Il2CppSystem.Object(), _bCb = new Il2CppSystem.Object(), _Zcb = new Il2CppSystem.Object(), _Ycb = Actor(), _zcb = Actor(), _cCb = chart.Notes.Count, _aCb = chart.HardFail };
             GameScene._DN = new _E._VD { _UEA = core, Scene = scene, _VEA = chart.JudgementOffset };
             GameScene._dN = new GameContext { _LYA = new Data.SongInfo { BaseName = chart.BaseName }, _mYA = chart.Difficulty };
@@ -206,6 +207,99 @@ namespace ifapp.Game.Runtime
             var song = Scenes.GameScene._dN._LYA;
             ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)Marshal.ReadIntPtr(tryUpdate))(Results.Pointer, song.Pointer, run.Pointer, (IntPtr)(&id), tryUpdate);
             ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, byte>)Marshal.ReadIntPtr(updateEncounter))(Encounters.Pointer, run.Pointer, updateEncounter);
+        }
+    }
+}
+
+namespace ifapp.Game.Runtime
+{
+    using ifapp.Game.UI.Common;
+
+    /// <summary>
+    /// The game's HUD, placed on the screen through the main camera (orthographic, 1920 x 1080): the
+    /// song info in the top-right corner, the top bar's buttons, the pause menu's buttons and title
+    /// plate, the opening overlays, and the track's outlines.
+    /// </summary>
+    public static class Hud
+    {
+        static Camera Camera => CoreScene._Xl.MainCamera;
+
+        /// <summary>World bounds of a screen rect (top-left origin).</summary>
+        static Bounds At(float left, float top, float right, float bottom)
+        {
+            float scale = Screen.height / (2 * Camera.size);
+            var center = new Vector3(((left + right) / 2 - Screen.width / 2f) / scale, (Screen.height / 2f - (top + bottom) / 2) / scale, 10);
+            return new Bounds(center, new Vector3((right - left) / scale, (bottom - top) / scale, 1));
+        }
+
+        static Vector3 Point(float x, float y)
+        {
+            float scale = Screen.height / (2 * Camera.size);
+            return new Vector3((x - Screen.width / 2f) / scale, (Screen.height / 2f - y) / scale, 10);
+        }
+
+        static MeshRenderer Renderer(float left, float top, float right, float bottom, Transform parent = null, string name = "mesh")
+        {
+            var renderer = new GameObject(name).AddComponent<MeshRenderer>();
+            renderer.bounds = At(left, top, right, bottom);
+            renderer.transform.SetParent(parent);
+            return renderer;
+        }
+
+        static Constrained2D Constrained(float left, float top, float right, float bottom)
+        {
+            var control = new GameObject("Constrained2D").AddComponent<Constrained2D>();
+            control.constrained2DTransform = new Constrained2DTransform { meshRenderer = Renderer(left, top, right, bottom) };
+            control.constrained2DTransform.fastText = new GameObject("FastText").AddComponent<FastText>();
+            control.constrained2DTransform.fastText.meshRenderer = control.constrained2DTransform.meshRenderer;
+            return control;
+        }
+
+        static FastText Text(float left, float top, float right, float bottom)
+        {
+            var text = new GameObject("FastText").AddComponent<FastText>();
+            text.meshRenderer = Renderer(left, top, right, bottom);
+            return text;
+        }
+
+        static UIButton Button(float left, float top, float right, float bottom, Transform parent = null)
+        {
+            var collider = new GameObject("Button").AddComponent<Collider>();
+            collider.bounds = At(left, top, right, bottom);
+            collider.transform.SetParent(parent);
+            return new UIButton { ButtonCollider = collider };
+        }
+
+        public static void Build(GameScene scene)
+        {
+            if (CoreScene._Xl == null)
+            {
+                var core = new GameObject("CoreScene").AddComponent<CoreScene>();
+                core.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
+                CoreScene._Xl = core;
+                core.uiSettingsLayer = new UiSettingsLayer { topBar = new TopBar { settingsButtonOutside = Button(1700, 8, 1790, 58), guideButton = Button(1800, 8, 1890, 58) } };
+            }
+            scene.songInfoContainer = new SongInfoContainer
+            {
+                songTitle = new Il2CppReferenceArray<Constrained2D>(new[] { Constrained(1380, 70, 1760, 108) }),
+                songArtist = new Il2CppReferenceArray<FastText>(new[] { Text(1380, 112, 1700, 136) }),
+                jacket = new Il2CppReferenceArray<Constrained2D>(new[] { Constrained(1780, 70, 1900, 190) }),
+                difficultyBacking = Constrained(1380, 140, 1560, 164),
+                progressBar = Constrained(1380, 196, 1900, 204),
+            };
+            var pause = scene.pauseLayer;
+            pause.resumeButton = Button(760, 600, 1160, 660, pause.transform);
+            pause.replayButton = Button(760, 680, 1160, 740, pause.transform);
+            pause.quitButton = Button(760, 760, 1160, 820, pause.transform);
+            var container = new GameObject("PauseContainer");
+            container.transform.SetParent(pause.transform);
+            Renderer(660, 300, 1260, 812, container.transform, "paused-titlebacking");
+            scene.startingConflictOverlayContainer = new GameObject("StartingConflictOverlay").AddComponent<StartingOverlayContainer>();
+            scene.startingMeditationOverlayContainer = new GameObject("StartingMeditationOverlay").AddComponent<StartingOverlayContainer>();
+            scene.introHandPopupContainer = new IntroHandPopupContainer();
+            // The track narrows from the judgement line at the bottom towards the middle of the screen.
+            scene.track.leftEdge = new Il2CppStructArray<Vector3>(new[] { Point(40, 1080), Point(560, 560), Point(760, 300) });
+            scene.track.rightEdge = new Il2CppStructArray<Vector3>(new[] { Point(1880, 1080), Point(1360, 560), Point(1160, 300) });
         }
     }
 }

@@ -38,7 +38,7 @@ namespace UnityEngine
             Attach(component);
             return component;
         }
-        internal void Attach(Component component) { component.owner = this; components.Add(component); GameLoop.Add(component); }
+        internal void Attach(Component component) { component.owner = this; components.Add(component); if (component is MonoBehaviour) GameLoop.Add(component); }
     }
 
     public class Component : Object

@@ -13,6 +13,7 @@ static class GameHost
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "practice-tests-" + Environment.ProcessId);
     public static string SampleChart => Path.Combine(AppContext.BaseDirectory, "sample.chart");
     public static string ShortChart => Path.Combine(AppContext.BaseDirectory, "short.chart");
+    public static string ConfigFile => Path.Combine(Root, "BepInEx", "config", "InFalsusPractice.cfg");
 
     public static void Start()
     {
