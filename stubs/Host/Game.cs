@@ -244,6 +244,9 @@ namespace ifapp.Game.Runtime
     /// <summary>The game's own screenshot: a routine that runs a step a frame, then finishes; it can fail.</summary>
     public sealed class ScreenshotTaker : MonoBehaviour
     {
+        static ScreenshotTaker instance;
+        /// <summary>The game's one screenshot object.</summary>
+        public static ScreenshotTaker Instance => instance ??= new GameObject("Screenshot").AddComponent<ScreenshotTaker>();
         System.Collections.IEnumerator routine;
         public bool Fail;
         public int Taken;
@@ -251,7 +254,8 @@ namespace ifapp.Game.Runtime
         [MethodImpl(MethodImplOptions.NoInlining)]
         public System.Collections.IEnumerator Steps()
         {
-            yield return null;
+            // The capture waits a few frames for the screen to settle.
+            for (int frame = 0; frame < 3; frame++) yield return null;
             if (Fail) throw new IOException("screenshot could not be written");
             Taken++;
             yield return null;

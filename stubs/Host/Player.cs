@@ -93,6 +93,9 @@ namespace ifapp.Game.Runtime
         /// <summary>Presses the pause menu's resume button.</summary>
         public static void Resume() { GameScene._xn?.pauseLayer.ResumeClicked(); Wait(0.05); }
 
+        /// <summary>Runs the game's own screenshot routine (a step a frame), which fails when asked to.</summary>
+        public static void Screenshot(bool fail = false) { ScreenshotTaker.Instance.Fail = fail; ScreenshotTaker.Instance.Capture(); GameLoop.Frame(); }
+
         static string R(Rect r) => string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0}, {2:0} x {3:0})", r.x, r.y, r.width, r.height);
 
         /// <summary>What the last Repaint drew: each text with its rect, and textures larger than a corner or fill by size.</summary>

@@ -33,6 +33,7 @@ foreach (var raw in lines)
             case "state": Console.Write(Player.State()); break;
             case "pause": Player.Pause(); break;
             case "resume": Player.Resume(); break;
+            case "screenshot": Player.Screenshot(rest == "fail"); break;
             case "quit": return 0;
             default: Console.WriteLine("unknown command: " + part[0]); break;
         }

@@ -8,7 +8,7 @@ namespace Practice.Tests;
 /// <summary>Loads the plug-in once into the stand-in host, as the runner does, and opens songs.</summary>
 static class GameHost
 {
-    static readonly List<string> log = new();
+    static readonly List<string> log = new(), all = new();
     static bool loaded;
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "practice-tests-" + Environment.ProcessId);
     public static string SampleChart => Path.Combine(AppContext.BaseDirectory, "sample.chart");
@@ -19,7 +19,7 @@ static class GameHost
     {
         if (loaded) return;
         loaded = true;
-        ManualLogSource.Written += line => { lock (log) log.Add(line); };
+        ManualLogSource.Written += line => { lock (log) { log.Add(line); all.Add(line); } };
         Player.LoadPlugin(Root, Path.Combine(AppContext.BaseDirectory, "InFalsusPractice.dll"));
     }
 
@@ -36,6 +36,9 @@ static class GameHost
     }
 
     public static string Log { get { lock (log) return string.Join("\n", log); } }
+
+    /// <summary>Every line since the plug-in was loaded.</summary>
+    public static string[] AllLog { get { lock (log) return all.ToArray(); } }
 
     /// <summary>Turns practice on with F9 and opens the panel with F8.</summary>
     public static void PracticeWithPanel() { Player.Key("F9"); Player.Key("F8"); Player.Wait(0.2); }
