@@ -180,8 +180,8 @@ namespace InFalsusPractice
             Color oldColor = GUI.color;
             int oldDepth = GUI.depth;
             Event evt = Event.current;
-            bool pointerDown = evt != null
-                && evt.type == EventType.MouseDown
+            bool pointerUp = evt != null
+                && evt.type == EventType.MouseUp
                 && evt.button == 0;
             try
             {
@@ -341,9 +341,9 @@ namespace InFalsusPractice
             }
             finally
             {
-                // A left press always ends with captures cleared, whether or not a control took
+                // A left release always ends with captures cleared, whether or not a control took
                 // it.
-                if (pointerDown) ReleaseInput();
+                if (pointerUp) ReleaseInput();
                 GUI.enabled = oldEnabled;
                 GUI.color = oldColor;
                 GUI.depth = oldDepth;

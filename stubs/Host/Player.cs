@@ -93,6 +93,9 @@ namespace ifapp.Game.Runtime
         /// <summary>Presses the pause menu's resume button.</summary>
         public static void Resume() { GameScene._xn?.pauseLayer.ResumeClicked(); Wait(0.05); }
 
+        /// <summary>Leaves the results screen, as its quit button does.</summary>
+        public static void Leave() { if (Song.Current != null && Song.Current.isActiveAndEnabled) Song.Current.Close(); Wait(0.05); }
+
         /// <summary>Runs the game's own screenshot routine (a step a frame), which fails when asked to.</summary>
         public static void Screenshot(bool fail = false) { ScreenshotTaker.Instance.Fail = fail; ScreenshotTaker.Instance.Capture(); GameLoop.Frame(); }
 

@@ -143,6 +143,7 @@ namespace ifapp.Game.Runtime
         {
             var results = new GameObject("ResultsScene").AddComponent<ResultsScene>();
             results.From = from;
+            Hud.BuildResults(results);
             Current = results;
             return results;
         }
@@ -268,6 +269,26 @@ namespace ifapp.Game.Runtime
             collider.bounds = At(left, top, right, bottom);
             collider.transform.SetParent(parent);
             return new UIButton { ButtonCollider = collider };
+        }
+
+        /// <summary>The results screen: jacket, title and artist, character, the score banner, the top bar and the quit and retry buttons.</summary>
+        public static void BuildResults(ResultsScene results)
+        {
+            results.quitButton = Button(1480, 980, 1680, 1050);
+            results.retryButton = Button(1700, 980, 1900, 1050);
+            results.resultsJacketContainer = new ResultsJacketContainer { jacket = Constrained(80, 160, 480, 560) };
+            results.textMapping = new ResultsTextMapping { SongTitle = new Il2CppReferenceArray<FastText>(new[] { Text(80, 580, 700, 630) }), Artist = new Il2CppReferenceArray<FastText>(new[] { Text(80, 640, 560, 670) }) };
+            results.characterContainer = new ResultsCharacterContainer { characterContainers = new Il2CppReferenceArray<Constrained2D>(new[] { Constrained(1380, 140, 1840, 940) }) };
+            results.resultsBottomBannerContainer = new ResultsBottomBannerContainer
+            {
+                encounterResultsContainer = new EncounterResultsContainer
+                {
+                    BattleScore = new Il2CppReferenceArray<Constrained2D>(new[] { Constrained(80, 720, 700, 790) }),
+                    ResultText = new Il2CppReferenceArray<Constrained2D>(new[] { Constrained(80, 800, 700, 840) }),
+                    OpenDiveOverlayButton = Button(80, 860, 300, 910),
+                }
+            };
+            results.topBar = CoreScene._Xl.uiSettingsLayer.topBar;
         }
 
         public static void Build(GameScene scene)

@@ -34,6 +34,7 @@ foreach (var raw in lines)
             case "pause": Player.Pause(); break;
             case "resume": Player.Resume(); break;
             case "screenshot": Player.Screenshot(rest == "fail"); break;
+            case "leave": Player.Leave(); break;
             case "quit": return 0;
             default: Console.WriteLine("unknown command: " + part[0]); break;
         }

@@ -13,6 +13,7 @@ static class GameHost
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "practice-tests-" + Environment.ProcessId);
     public static string SampleChart => Path.Combine(AppContext.BaseDirectory, "sample.chart");
     public static string ShortChart => Path.Combine(AppContext.BaseDirectory, "short.chart");
+    public static string MistakesChart => Path.Combine(AppContext.BaseDirectory, "mistakes.chart");
     public static string ConfigFile => Path.Combine(Root, "BepInEx", "config", "InFalsusPractice.cfg");
 
     public static void Start()
@@ -50,6 +51,8 @@ static class GameHost
         while (!condition()) { if (clock.Elapsed.TotalSeconds > seconds) return false; Player.Wait(0.02); }
         return true;
     }
+
+    public static bool Shown(string start) => UnityEngine.GUI.Drawn.Any(d => d.Text != null && d.Text.StartsWith(start));
 
     /// <summary>Clicks the n-th control (from 0) drawn with that text.</summary>
     public static void ClickNth(string text, int n)

@@ -9,7 +9,7 @@ namespace Practice.Tests;
 /// <summary>The shortcut editor, hiding the interface, screenshots and the status overlay.</summary>
 public class ShortcutTests
 {
-    static bool Shown(string text) => GUI.Drawn.Any(d => d.Text != null && d.Text.StartsWith(text));
+    static bool Shown(string text) => GameHost.Shown(text);
     static string Config => File.ReadAllText(GameHost.ConfigFile);
 
     [Fact]
