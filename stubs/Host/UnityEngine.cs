@@ -135,13 +135,13 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Application
     {
-        public static bool isFocused { get; set; } = true;
+        public static bool isFocused { get; } = true;
     }
 
     public static class Mathf

@@ -31,7 +31,7 @@ public class CoachingTests
         Assert.True(Shown("早晚倾向"));
         Assert.True(Player.Click("推荐练习"));
         Assert.True(Shown("练法："));
-        Assert.True(Shown("本段判定："));
+        Assert.True(Shown("本段判定：Near 1、Break 1。"));
         Assert.True(Player.Click("同配置曲"));
         Assert.Contains(UnityEngine.GUI.Drawn, d => d.Text != null && d.Text.Contains("Sample Etude"));
         Assert.True(Player.Click("记忆"));
