@@ -36,7 +36,7 @@ namespace InFalsusPractice
             return string.Join(separator, keys);
         }
 
-        static int Count(int mask) { int count = 0; for (; mask != 0; mask &= mask - 1) count++; return count; }
+        internal static int Count(int mask) { int count = 0; for (; mask != 0; mask &= mask - 1) count++; return count; }
 
         /// <summary>
         /// Two adjacent floor lanes inside mask for one finger, preferring lanes that are held; 0
@@ -144,8 +144,9 @@ namespace InFalsusPractice
         public string ShortAdvice { get; private set; } = "";
 
         /// <summary>
-        /// Notes overlapping [start, end] count. A Field is fixed when one position lies inside
-        /// every Field note of the span, from start to end.
+        /// Notes overlapping [start, end] count; order lists the notes by start time, so the scan
+        /// stops at the first note after end. A Field is fixed when one position lies inside every
+        /// Field note of the span, from start to end.
         /// </summary>
         public static CoachingMouseContext Analyze(IReadOnlyList<PracticeNote> notes, IReadOnlyList<int> order, double start, double end)
         {
@@ -155,7 +156,8 @@ namespace InFalsusPractice
                 foreach (int i in order)
                 {
                     PracticeNote n = notes[i];
-                    if (n.Start > end || Math.Max(n.Start, n.End) < start) continue;
+                    if (n.Start > end) break;
+                    if (Math.Max(n.Start, n.End) < start) continue;
                     if (n.Kind == PracticeNoteKind.Flick) { context.Flick = true; continue; }
                     if (!CoachingPatterns.SkyInput(n)) continue;
                     context.Field = true;
@@ -201,7 +203,9 @@ namespace InFalsusPractice
                 foreach (int i in order)
                 {
                     PracticeNote n = notes[i];
-                    if (n.Kind == PracticeNoteKind.Hold && CoachingPatterns.KeyboardInput(n) && n.Start <= end && n.End >= start)
+                    // order lists the notes by start time.
+                    if (n.Start > end) break;
+                    if (n.Kind == PracticeNoteKind.Hold && CoachingPatterns.KeyboardInput(n) && n.End >= start)
                         spans.Add((n.Start, n.End));
                 }
             int concurrent = 0;
@@ -248,9 +252,7 @@ namespace InFalsusPractice
         {
             if (!Valid(notes, noteIndex)) return null;
             var around = Around(notes, notes[noteIndex]);
-            int holds = 0;
-            for (int mask = around.Held; mask != 0; mask &= mask - 1) holds++;
-            return CoachingPatterns.InputGroup(notes[noteIndex]) + "/h" + holds + "/" + around.Field;
+            return CoachingPatterns.InputGroup(notes[noteIndex]) + "/h" + CoachingConstraints.Count(around.Held) + "/" + around.Field;
         }
 
         /// <summary>
