@@ -60,12 +60,13 @@ namespace InFalsusPractice
     }
 
     /// <summary>
-    /// Near and Break order after SmallExact, so grades above SmallExact are the misses.
+    /// Exact is None (no mistake); SmallExact, Near and Break order after it, so grades above
+    /// SmallExact are the misses.
     /// </summary>
     public enum CoachingGrade
     {
         None,
-        Exact,
+        Exact = None,
         SmallExact,
         Near,
         Break,

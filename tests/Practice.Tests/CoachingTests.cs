@@ -36,6 +36,8 @@ public class CoachingTests
         Assert.Contains(UnityEngine.GUI.Drawn, d => d.Text != null && d.Text.Contains("Sample Etude"));
         Assert.True(Player.Click("记忆"));
         Assert.True(Shown("记忆已更新"));
+        Assert.True(Shown("L侧键 00:04.96 Near"));
+        Assert.DoesNotContain(UnityEngine.GUI.Drawn, d => d.Text != null && d.Text.Contains("Exact"));
         string learned = File.ReadAllText(memory);
         Assert.Contains("\"Songs\":1", learned);
         Player.Leave();
