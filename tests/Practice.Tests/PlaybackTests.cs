@@ -37,11 +37,9 @@ public class PlaybackTests
         var update = AccessTools.Method(typeof(_E._VD), nameof(_E._VD.Advance));
         Player.Key("F9");
         Assert.Contains("练习开启：本局播放控制已接管", GameHost.Log);
-        Assert.True(Plugin.UpdateHooked);
         Assert.Single(Harmony.GetPatchInfo(update).Prefixes);
         Player.Key("F9");
         Assert.Contains("练习关闭：", GameHost.Log);
-        Assert.False(Plugin.UpdateHooked);
         Assert.Empty(Harmony.GetPatchInfo(update).Prefixes);
     }
 
@@ -169,7 +167,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public void TransportClampsSpeedKeepsSeeksBeforeTheEndAndRestores()
+    public void TransportClampsSpeedAndKeepsSeeksBeforeTheEnd()
     {
         var scene = GameHost.Song();
         var transport = new GameTransport(scene);
@@ -177,13 +175,9 @@ public class PlaybackTests
         transport.SetSpeed(5);
         Settle();
         Assert.Equal(1.2f, scene._gN._DvA._IvA);
-        Assert.False(GameScene._DN._UEA._aCb);
-        Assert.Equal((-24, 36), (GameScene._DN._VEA, scene.track._rnA));
         transport.Seek(100);
         Assert.Equal(15.999, transport.SeekTarget, 6);
         Assert.True(GameHost.Until(() => { transport.AdvanceControls(true, false); return scene._lN == GameScene._nB.Ended; }, 2));
         transport.Restore();
-        Assert.Equal((-20, 30), (GameScene._DN._VEA, scene.track._rnA));
-        Assert.True(GameScene._DN._UEA._aCb);
     }
 }

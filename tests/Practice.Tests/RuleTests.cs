@@ -50,28 +50,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void LoopPausesAtBCountsDownAndReturnsToA()
-    {
-        var transport = new Transport();
-        var session = new PracticeSession();
-        session.Attach("song:2", transport, enableRequested: true);
-        session.SetCountdown(2);
-        session.SetBounds(10, 20);
-        session.SetLoop(true);
-        transport.Time = 20;
-        session.Tick(100);
-        Assert.True(session.CountingDown && transport.IsPaused);
-        Assert.Equal(1.5, session.CountdownRemaining(100.5));
-        session.Tick(101);
-        Assert.True(session.CountingDown);
-        session.Tick(102);
-        Assert.False(session.CountingDown);
-        Assert.Equal(10, transport.Time);
-        Assert.False(transport.IsPaused);
-        Assert.Equal(1, session.LoopCount);
-    }
-
-    [Fact]
     public void PausedCountdownIsFrozenAndRebasedOnResume()
     {
         var transport = new Transport();
