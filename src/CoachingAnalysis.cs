@@ -484,7 +484,7 @@ public static class CoachingAnalysis
         return result;
     }
     private static string Limit(string? text, int length) => string.IsNullOrEmpty(text) ? "" : (text.Length <= length ? text : text[..length]);
-    private static string Join(string first, string next) => string.IsNullOrEmpty(first) ? next : first + "；" + next;
+    internal static string Join(string first, string next) => string.IsNullOrEmpty(first) ? next : first + "；" + next;
     private sealed class Sample { public CoachingEvent Event = null!; public Phrase Phrase = null!; public double Weight; public double Factor = 1; }
     private sealed class Phrase { public string Key = ""; public string Label = ""; public double Start, End, Weight, RawWeight, Exposure; public int Observed, Expected, Small, Near, Break, OrderOffset; public CoachingTypeCounts NoteOutcomes = new(); }
     private sealed class Aggregate { public string Key = ""; public string Label = ""; public double Weight, Exposure, LearnWeight, LearnExposure; public int Occurrences, Small, Near, Break, FailingOccurrences, LearnOccurrences, LearnNear, LearnBreak; public Phrase? Worst, LearnWorst; }

@@ -73,7 +73,7 @@ namespace InFalsusPractice
                 if (report.Learned && !CoachingMemoryStore.Save(path, memory))
                 {
                     Plugin.Logger.LogWarning("本次记忆保存失败：" + path);
-                    report.ExcludedReason += (string.IsNullOrEmpty(report.ExcludedReason) ? "" : "；") + "长期记忆写入失败，本次只在内存中更新。";
+                    report.ExcludedReason = CoachingAnalysis.Join(report.ExcludedReason, "长期记忆写入失败，本次只在内存中更新。");
                 }
                 // Excluding puts the memory back as it was before this run.
                 Func<CoachingReport, bool> exclude = excluded =>
