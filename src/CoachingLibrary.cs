@@ -65,8 +65,8 @@ public static class CoachingLibrary
             if (length is < 1 or > 1000000 || offset < compressed.Position || offset > compressed.Length - length)
                 throw new InvalidDataException("Catalog range");
             if (key != run.SongKey) continue;
-            // Seeking away from the index is only safe because the method returns after the first
-            // matching member is processed.
+            // The index position is kept, so the scan can go on with the next entry.
+            long next = compressed.Position;
             compressed.Position = offset;
             byte[] buffer = reader.ReadBytes(length);
             if (buffer.Length != length) throw new EndOfStreamException();
@@ -83,7 +83,7 @@ public static class CoachingLibrary
             JsonElement root = document.RootElement;
             // The key inside the JSON must agree with the index key; otherwise the scan continues
             // with the next entry.
-            if (root.GetProperty("Key").GetString() != run.SongKey) continue;
+            if (root.GetProperty("Key").GetString() != run.SongKey) { compressed.Position = next; continue; }
             foreach (CoachingRecommendation recommendation in report.Recommendations)
                 recommendation.RelatedCharts.Clear();
             // Evidence has an authenticity boundary, not an advisory one. Neither a

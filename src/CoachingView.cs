@@ -471,8 +471,9 @@ namespace InFalsusPractice
                 // seconds are repeated: 65.0 to 67.5 gives "01:05.0–07.5".
                 if (detail.FocusEnd - detail.FocusTime > 0.04)
                 {
-                    focus += (int)(detail.FocusTime / 60d) == (int)(detail.FocusEnd / 60d)
-                        ? "–" + (detail.FocusEnd % 60d).ToString(
+                    double end = Math.Round(detail.FocusEnd, 1, MidpointRounding.AwayFromZero);
+                    focus += (int)(detail.FocusTime / 60d) == (int)(end / 60d)
+                        ? "–" + (end % 60d).ToString(
                             "00.0", System.Globalization.CultureInfo.InvariantCulture)
                         : "–" + Time(detail.FocusEnd);
                 }
@@ -1189,12 +1190,13 @@ namespace InFalsusPractice
             value.ToString("+0.0;-0.0;0.0", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
-        /// Formats seconds as mm:ss.s; for example, 125.34 gives "02:05.3". Values are held to 0
-        /// through 10 hours first, so minutes never go negative.
+        /// Formats seconds as mm:ss.s; for example, 125.34 gives "02:05.3" and 119.97 "02:00.0".
+        /// Values are held to 0 through 10 hours and rounded to tenths first, so minutes never go
+        /// negative and seconds never show 60.
         /// </summary>
         private static string Time(double seconds)
         {
-            seconds = Clamp(seconds, 0d, 36000d);
+            seconds = Math.Round(Clamp(seconds, 0d, 36000d), 1, MidpointRounding.AwayFromZero);
             return ((int)seconds / 60).ToString("00", System.Globalization.CultureInfo.InvariantCulture)
                 + ":"
                 + (seconds % 60d).ToString("00.0", System.Globalization.CultureInfo.InvariantCulture);

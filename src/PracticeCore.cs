@@ -273,11 +273,12 @@ public sealed class PracticeSession {
     }
     public void SetLoop(bool enabled) {
         // The loop can only be on when both bounds exist and B > A. Turning it off during a
-        // countdown cancels the countdown and releases our hold, unless the player has paused.
+        // countdown cancels the countdown and releases our hold, unless the player has paused;
+        // the game's own pause is kept.
         LoopEnabled = enabled && HasA && HasB && B > A;
         if (!LoopEnabled && _deadline.HasValue) {
             _deadline = null; _remainingAtPause = _remainingExternal = 0;
-            if (_pausedByUs && !UserPaused && Transport?.Ready == true) { Transport.SetPaused(false); _pausedByUs = false; }
+            if (_pausedByUs && !UserPaused && Transport?.Ready == true) { Transport.SetPaused(Transport.ExternalPaused); _pausedByUs = false; }
         }
     }
     public void SetPaused(bool paused, double realTime) {
@@ -295,8 +296,9 @@ public sealed class PracticeSession {
             }
         }
         UserPaused = paused; _changedTransport = true;
-        // The transport stays held while a countdown runs, even after the player unpauses.
-        Transport.SetPaused(paused || CountingDown);
+        // The transport stays held while a countdown runs or the game is paused, even after the
+        // player unpauses.
+        Transport.SetPaused(paused || CountingDown || Transport.ExternalPaused);
         _pausedByUs = paused || CountingDown;   // a PAUSE is deliberate, so owned pause becomes the user's pause
     }
     public void Seek(double time) {

@@ -431,6 +431,8 @@ namespace InFalsusPractice
         }
         protected void SafeTexture(Rect rect, Texture2D texture)
         {
+            // GUIStyle.Draw may only run on Repaint.
+            if (Event.current == null || Event.current.type != EventType.Repaint) return;
             if (_textureStyle == null) _textureStyle = new GUIStyle();
             if (_textureNormal == null) _textureNormal = _textureStyle.normal;
             // The background is reassigned only when the texture changes. ReleaseBrush clears both
@@ -517,9 +519,9 @@ namespace InFalsusPractice
         }
         protected string FormatTime(double seconds)
         {
-            // The value is capped at 36000 s, which is 10 hours. For example, 125.4 formats as
-            // "02:05.4".
-            seconds = Clamp(seconds, 0, 36000);
+            // The value is capped at 36000 s, which is 10 hours, and rounded to tenths first, so
+            // 119.97 formats as "02:00.0". For example, 125.4 formats as "02:05.4".
+            seconds = Math.Round(Clamp(seconds, 0, 36000), 1, MidpointRounding.AwayFromZero);
             return ((int)seconds / 60).ToString("00", CultureInfo.InvariantCulture) + ":" +
                 (seconds % 60).ToString("00.0", CultureInfo.InvariantCulture);
         }

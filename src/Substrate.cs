@@ -215,6 +215,7 @@ public static class ChartOverview
         catch (System.IO.IOException) { }
         catch (UnauthorizedAccessException) { }
         catch (JsonException) { }
+        catch (InvalidOperationException) { }
     }
 }
 

@@ -29,6 +29,11 @@ public class CoachingTests
         PlayToResults(GameHost.MistakesChart);
         Assert.True(Shown("游玩复盘"));
         Assert.True(Shown("早晚倾向"));
+        // Dragging the title moves the panel; its band leaves it a few pixels of room upwards here.
+        var title = UnityEngine.GUI.Drawn.Last(d => d.Text == "游玩复盘").Rect;
+        UnityEngine.GameLoop.Frame(new[] { (UnityEngine.EventType.MouseDown, 0), (UnityEngine.EventType.MouseDrag, 8), (UnityEngine.EventType.MouseUp, 8) }
+            .Select(e => new UnityEngine.Event { type = e.Item1, mousePosition = new(title.x + 10, title.y + 10 - e.Item2) }));
+        Assert.Equal(title.y - 8, UnityEngine.GUI.Drawn.Last(d => d.Text == "游玩复盘").Rect.y, 0.01f);
         Assert.True(Player.Click("推荐练习"));
         Assert.True(Shown("练法："));
         Assert.True(Shown("本段判定：Near 1、Break 1。"));

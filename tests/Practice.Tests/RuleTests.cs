@@ -14,6 +14,7 @@ public class RuleTests
         public double Time { get; set; }
         public double Duration { get; set; } = 100;
         public bool IsPaused { get; set; }
+        public bool ExternalPaused { get; set; }
         public readonly List<string> Calls = new();
         public void SetSpeed(double speed) => Calls.Add("speed " + speed);
         public void SetPaused(bool paused) { IsPaused = paused; Calls.Add("paused " + paused); }
@@ -65,6 +66,28 @@ public class RuleTests
         session.Tick(6.5);
         Assert.Equal(10, transport.Time);
         Assert.True(session.BlocksJudgementScan == false);
+    }
+
+    [Fact]
+    public void TheGamesPauseHoldsWhenThePlayerResumesOrTheCountdownIsCancelled()
+    {
+        var transport = new Transport();
+        var session = new PracticeSession();
+        session.Attach("song:2", transport, enableRequested: true);
+        session.SetPaused(true, 0);
+        transport.ExternalPaused = true;
+        session.Tick(0.5);
+        session.SetPaused(false, 1);
+        Assert.True(transport.IsPaused);
+        transport.ExternalPaused = false;
+        session.Tick(2);
+        Assert.False(transport.IsPaused);
+        session.SetBounds(10, 20);
+        session.RestartLoop(3);
+        transport.ExternalPaused = true;
+        session.Tick(3.5);
+        session.SetLoop(false);
+        Assert.True(transport.IsPaused);
     }
 
     [Fact]
