@@ -147,15 +147,15 @@ public sealed class CoachingCapture {
         Il2CppStructArray<_K._cH> array = _array!;
         for (int work = 0; _source is not null && _sourceIndex < _source.Count && work < 64; work++) {
             _b._fA record = _source[_sourceIndex++];
-            int lane = (int)record._Ae, time = (int)record._be;
-            // Only lanes 1 to 4 and types 1, 2, 4 and 5 are mapped; other records are skipped.
-            if (lane < 1 || lane > 4 || time is not (1 or 2 or 4 or 5)) continue;
-            float startX = lane == 1 ? record._Ce._KD : Rational(record._Ce),
-                  startY = lane == 1 ? record._de._KD : Rational(record._de),
-                  endX = lane == 1 ? record._De._KD : Rational(record._De),
-                  endY = lane == 1 ? record._ee._KD : Rational(record._ee);
-            PracticeNote note = ChartProjection.Map(lane, time, record._Be * .001, Math.Max(record._Be, record._ce) * .001,
-                startX, startY, endX, endY, (int)record._he);
+            int side = (int)record._Ae, kind = (int)record._be;
+            // Only sides 1 to 4 and kinds 1, 2, 4 and 5 are mapped; other records are skipped.
+            if (side < 1 || side > 4 || kind is not (1 or 2 or 4 or 5)) continue;
+            float x = side == 1 ? record._Ce._KD : Rational(record._Ce),
+                  endX = side == 1 ? record._de._KD : Rational(record._de),
+                  width = side == 1 ? record._De._KD : Rational(record._De),
+                  endWidth = side == 1 ? record._ee._KD : Rational(record._ee);
+            PracticeNote note = ChartProjection.Map(side, kind, record._Be * .001, Math.Max(record._Be, record._ce) * .001,
+                x, endX, width, endWidth, (int)record._he);
             NoteKey key = new(note);
             if (_available!.TryGetValue(key, out int first) && first >= 0) {
                 // Consumes the earliest unmatched note with this key, so identical notes pair with
