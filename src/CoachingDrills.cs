@@ -75,19 +75,19 @@ public static class CoachingDrills {
                 int i = local[j]; int i2 = local[j + 1]; int i3 = local[j + 2];
                 if (i == focus || i2 == focus || i3 == focus) {
                     int a = CoachingPatterns.KeyboardTapMask(notes[i]);
-                    int b2 = CoachingPatterns.KeyboardTapMask(notes[i2]);
+                    int b = CoachingPatterns.KeyboardTapMask(notes[i2]);
                     int c = CoachingPatterns.KeyboardTapMask(notes[i3]);
                     double t1 = notes[i2].Start - notes[i].Start, t2 = notes[i3].Start - notes[i2].Start;
                     // All three notes must be single lanes, with each gap between 25 ms and 650
                     // ms.
-                    if (Single(a) && Single(b2) && Single(c) && t1 >= .025 && t2 >= .025 && t1 <= .65 && t2 <= .65) {
-                        if (a == c && a != b2) {
+                    if (Single(a) && Single(b) && Single(c) && t1 >= .025 && t2 >= .025 && t1 <= .65 && t2 <= .65) {
+                        if (a == c && a != b) {
                             // An out-and-back between two lanes is a side cut when an edge lane
                             // (mask 1 or 32) is involved.
-                            d.Name = a == 1 || c == 32 || b2 == 1 || b2 == 32 ? "侧切" : "切"; break;
+                            d.Name = a == 1 || c == 32 || b == 1 || b == 32 ? "侧切" : "切"; break;
                         }
                         // Each step moves one lane, up or down. For example 2→4→8 or 8→4→2.
-                        if ((b2 == a * 2 && c == b2 * 2) || (a == b2 * 2 && b2 == c * 2)) {
+                        if ((b == a * 2 && c == b * 2) || (a == b * 2 && b == c * 2)) {
                             // The fast name needs both gaps at most 200 ms.
                             d.Name = t1 <= .2 && t2 <= .2 ? "楼梯" : "普通楼梯"; break;
                         }
@@ -111,16 +111,16 @@ public static class CoachingDrills {
             if (nextNote >= 0) chain.Add(nextNote);
             for (int j = 0; j + 2 < chain.Count; j++) {
                 int a = CoachingPatterns.KeyboardTapMask(notes[chain[j]]),
-                    b2 = CoachingPatterns.KeyboardTapMask(notes[chain[j + 1]]),
+                    b = CoachingPatterns.KeyboardTapMask(notes[chain[j + 1]]),
                     c = CoachingPatterns.KeyboardTapMask(notes[chain[j + 2]]);
                 // A single lane, then a wide chord containing that lane, then the same single
                 // lane. The chord can be played as one input.
-                if (Single(a) && a == c && !Single(b2) && (a & b2) != 0) {
+                if (Single(a) && a == c && !Single(b) && (a & b) != 0) {
                     d.Name = held.Count > 0 ? "锁手＋宽键配置" : "宽键配置"; d.DisplayName = d.Name;
                     // Both ends must be on a lane that no hold occupies at that moment.
                     if (FreeTapChoices(notes, notes[chain[j]].Start, a) != 0 &&
                             FreeTapChoices(notes, notes[chain[j + 2]].Start, c) != 0) {
-                        int choices = FreeTapChoices(notes, notes[chain[j + 1]].Start, b2),
+                        int choices = FreeTapChoices(notes, notes[chain[j + 1]].Start, b),
                             outer = choices & ~a & -(choices & ~a);
                         if (outer != 0 && (choices & a) != 0)
                             plan = "宽键只需一次输入：可选三连 " + Key(a) + "→" + Key(a) + "→" + Key(a)
@@ -166,20 +166,20 @@ public static class CoachingDrills {
             string anchor = WideAnchorPlan(notes, order, focus, held);
             if (anchor.Length > 0) plan = anchor;
         }
-        string held2 = "";
+        string heldAdvice = "";
         if (held.Count > 0) {
             var parts = new List<string>();
             foreach (var h in held) parts.Add(Lane(notes[h]));
-            held2 = "保持至尾点：" + string.Join("、", parts) + "；只在剩余轨道练上述转换。";
+            heldAdvice = "保持至尾点：" + string.Join("、", parts) + "；只在剩余轨道练上述转换。";
         }
         bool multiLaneHeld = false;
         // A hold covering more than one lane gets an extra note that it is still one sustained
         // object.
         foreach (int h in held) if (!Single(CoachingConstraints.KeyboardMask(notes[h]))) multiLaneHeld = true;
-        if (multiLaneHeld) held2 += "宽长条仍是单个持续对象；可先固定一个命中位置保持到尾点，再比较自由轨的进入和返回，不把覆盖轨数当作同时按键数。";
+        if (multiLaneHeld) heldAdvice += "宽长条仍是单个持续对象；可先固定一个命中位置保持到尾点，再比较自由轨的进入和返回，不把覆盖轨数当作同时按键数。";
         var constraint = CoachingConstraints.Describe(notes, order, focus);
         if (constraint != null) plan += "可选解法：" + constraint.ShortDrill;
-        d.Drill = ratio + plan + held2;
+        d.Drill = ratio + plan + heldAdvice;
         string jointAdvice = CoachingRhythm.JointAdvice(notes, order, focus);
         if (jointAdvice.Length > 0) d.Drill += "\n" + jointAdvice;
         d.ShortDrill = ratio + plan;
@@ -311,53 +311,52 @@ public static class CoachingDrills {
             // gap.
             if (regular && silent >= 2 && System.Math.Abs((hits[m].T - hits[m - 1].T) / tap - 2) <= .03
                     && System.Math.Abs((hits[m + 1].T - time) / tap - 1) <= .03) {
-                Time(time); Time(hits[m + 1].T); Time(hits[m - 1].T + tap);
                 return "失误在空拍后的重新进入。空拍只在心里数、不按键，再把首击与第二击成组；若首击稳了而第二击仍错，就重点练组内间隔。";
             }
         }
         for (int j = System.Math.Max(0, m - 3); j + 3 < hits.Count && j <= m; j++) {
-            var a = hits[j]; var b2 = hits[j + 1]; var c = hits[j + 2]; var e = hits[j + 3];
+            var a = hits[j]; var b = hits[j + 1]; var c = hits[j + 2]; var e = hits[j + 3];
             // Pattern: edge lane, two hits on one inner lane, then back to the same edge lane.
             if (a.Mask != 1 && a.Mask != 32) continue;
-            if (b2.Mask == 0 || b2.Mask == 1 || b2.Mask == 32 || b2.Mask != c.Mask || e.Mask != a.Mask) continue;
-            double first = b2.T - a.T, middle = c.T - b2.T, last = e.T - c.T;
+            if (b.Mask == 0 || b.Mask == 1 || b.Mask == 32 || b.Mask != c.Mask || e.Mask != a.Mask) continue;
+            double first = b.T - a.T, middle = c.T - b.T, last = e.T - c.T;
             // Gaps must be in the ratio 1:2:1 within 10 %. For example .1, .2, .1 s, with the
             // first gap between 50 ms and 300 ms.
             if (first < .05 || first > .3 || System.Math.Abs(last / first - 1) > .1
                     || System.Math.Abs(middle / first - 2) > .1) continue;
             d.DisplayName = (d.Name.StartsWith("锁手") ? "锁手＋" : "") + "侧切夹二连";
-            return "侧切中间有 " + Key(b2.Mask) + " 轨二连，中间间隔更长。可选分组："
-                + "按 " + Key(a.Mask) + "→" + Key(b2.Mask) + " ／ " + Key(c.Mask) + "→" + Key(e.Mask)
+            return "侧切中间有 " + Key(b.Mask) + " 轨二连，中间间隔更长。可选分组："
+                + "按 " + Key(a.Mask) + "→" + Key(b.Mask) + " ／ " + Key(c.Mask) + "→" + Key(e.Mask)
                 + " 分成两对，中间保留较长间隔；也可用中间两次同轨输入作锚点，把侧轨分别接在两端。"
                 + "若中间第二击仍偏早，重点练两对之间的长间隔。";
         }
         // Looks for the keyboard hold whose tail is nearest the focus, under 0.201 s away. Holds
         // starting within 25 ms of the focus are skipped.
-        int held2 = -1; double best = .201;
+        int heldNote = -1; double best = .201;
         foreach (int i in order) {
             var n = notes[i];
             if (n.Start > time) break;
             if (n.Kind != PracticeNoteKind.Hold || !CoachingPatterns.KeyboardInput(n) || n.Start >= time - .025) continue;
             double distance = System.Math.Abs(n.End - time);
-            if (distance < best) { held2 = i; best = distance; }
+            if (distance < best) { heldNote = i; best = distance; }
         }
-        int next2 = -1;
-        if (held2 >= 0) foreach (int i in order) {
+        int nextHold = -1;
+        if (heldNote >= 0) foreach (int i in order) {
             var n = notes[i];
             if (n.Start <= time + .025) continue;
             // A new keyboard hold must start within 0.4 s after the focus for the hold-swap case.
             if (n.Start > time + .4) break;
-            if (n.Kind == PracticeNoteKind.Hold && CoachingPatterns.KeyboardInput(n)) { next2 = i; break; }
+            if (n.Kind == PracticeNoteKind.Hold && CoachingPatterns.KeyboardInput(n)) { nextHold = i; break; }
         }
-        if (next2 >= 0) {
-            var releasing = notes[held2]; var starting = notes[next2];
+        if (nextHold >= 0) {
+            var releasing = notes[heldNote]; var starting = notes[nextHold];
             return "失误夹在换长条之间："
                 + Lane(releasing) + " 松接 → 点按 → " + Lane(starting)
                 + " 起按。把点按与新长条起按成组，保持先后；也可把旧尾点单独作提示。"
                 + "比较点按和新长条；若长条更不稳，换用另一种分组。";
         }
-        if (held2 >= 0) {
-            var n = notes[held2]; Time(n.End);
+        if (heldNote >= 0) {
+            var n = notes[heldNote];
             return "失误靠近 " + Lane(n) + " 尾点；先区分保持中和松接时。"
                 + "可选练法：先比较同段中长条仍持续时的自由轨动作，再把练习入口移到该长条起点之前，"
                 + "观察错误是否只在尾点附近出现。若只在松接时出现，就把尾点当作独立提示，"
@@ -383,13 +382,13 @@ public static class CoachingDrills {
                 + "比较两种分组后的转向键与回程首键；若只改善回程，就保留跨转向分组，别把整个楼梯都当成速度不足。";
         }
         for (int j = System.Math.Max(0, m - 2); j + 2 < hits.Count && j <= m; j++) {
-            var a = hits[j]; var b2 = hits[j + 1]; var c = hits[j + 2];
-            if (a.Mask == 0 || b2.Mask == 0 || a.Mask != c.Mask || a.Mask == b2.Mask) continue;
-            double d1 = b2.T - a.T, d2 = c.T - b2.T;
+            var a = hits[j]; var b = hits[j + 1]; var c = hits[j + 2];
+            if (a.Mask == 0 || b.Mask == 0 || a.Mask != c.Mask || a.Mask == b.Mask) continue;
+            double d1 = b.T - a.T, d2 = c.T - b.T;
             // The two gaps must match within 12 % of the shorter one, and neither can exceed 650
             // ms.
             if (d1 > .65 || d2 > .65 || System.Math.Abs(d1 - d2) > System.Math.Min(d1, d2) * .12) continue;
-            string outer = Key(a.Mask), overlap = Key(b2.Mask);
+            string outer = Key(a.Mask), overlap = Key(b.Mask);
             return "本次落在 " + outer + "→" + overlap + "→" + outer + " 的"
                 + (m == j ? "入口" : m == j + 1 ? "换轨键" : "回落键")
                 + "。可选解法：用 " + outer + " 的两次落点作为节奏锚点，把 " + overlap + " 放在中间；"
@@ -429,8 +428,8 @@ public static class CoachingDrills {
             // Each gap between the four lead taps must lie between 25 ms and 650 ms.
             if (i > 0 && notes[lead[i]].Start - notes[lead[i - 1]].Start is < .025 or > .65) return "";
         }
-        int a = v[0], b2 = v[1], c = v[2];
-        if (v[3] != b2 || chord != (a | c) || (b2 != a * 2 || c != b2 * 2) && (a != b2 * 2 || b2 != c * 2)) return "";
+        int a = v[0], b = v[1], c = v[2];
+        if (v[3] != b || chord != (a | c) || (b != a * 2 || c != b * 2) && (a != b * 2 || b != c * 2)) return "";
         double aim = notes[lead[3]].Start - notes[lead[2]].Start;
         double back = time - notes[lead[3]].Start;
         if (back > .65) return "";
