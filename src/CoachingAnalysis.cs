@@ -96,12 +96,12 @@ public static class CoachingAnalysis
             // and a rate no more than 25% above the global rate are dropped, since a uniform
             // offset can explain them.
             if (report.SystematicBiasCandidate && minorOnly && item.Weight / item.Exposure <= globalRate * 1.25) continue;
-            map.TryGetValue(item.Key, out var memory_item);
+            map.TryGetValue(item.Key, out var memoryItem);
             // Memory only influences priority once it is backed by data. For example, Support 24
             // and 3 songs give 0.5 × 1 = 0.5. An ErrorEwma of 0.36 then gives history 1 + 0.2 ×
             // 1.7 × 0.5 = 1.17, clamped to the range 0.75–1.55.
-            double support = memory_item == null ? 0 : Math.Min(1, memory_item.Support / 48.0) * Math.Min(1, memory_item.Songs / 3.0);
-            double history = 1.0 + (memory_item == null ? 0 : (memory_item.ErrorEwma - 0.16) * 1.7 * support);
+            double support = memoryItem == null ? 0 : Math.Min(1, memoryItem.Support / 48.0) * Math.Min(1, memoryItem.Songs / 3.0);
+            double history = 1.0 + (memoryItem == null ? 0 : (memoryItem.ErrorEwma - 0.16) * 1.7 * support);
             history = Math.Clamp(history, 0.75, 1.55);
             // Each failing occurrence beyond the first adds 0.15, capped at +0.6. Three failing
             // phrases give 1.3.
@@ -117,7 +117,7 @@ public static class CoachingAnalysis
                 PatternKey = item.Key, Label = item.Label,
                 Start = Math.Max(0, worst.Start - 0.6), End = Math.Min(Math.Max(run.Duration, worst.End), worst.End + 0.6),
                 Priority = Math.Clamp(100 * severity * repeat * (0.5 + 0.5 * evidence) * history, 0, 100), HistoryWeight = history,
-                SmallExact = worst.Small, Near = worst.Near, Break = worst.Break, HistorySongs = memory_item?.Songs ?? 0,
+                SmallExact = worst.Small, Near = worst.Near, Break = worst.Break, HistorySongs = memoryItem?.Songs ?? 0,
                 Occurrences = item.Occurrences, CoreStart = worst.Start, CoreEnd = worst.End, CoreNotes = worst.Observed,
                 CoreExpectedNotes = worst.Expected, NoteOutcomes = worst.NoteOutcomes, SimilarSmallExact = item.Small,
                 SimilarNear = item.Near, SimilarBreak = item.Break,
@@ -127,7 +127,7 @@ public static class CoachingAnalysis
                     $"本核心段有效判定：小 E {worst.Small} · Near {worst.Near} · Break {worst.Break}。{TypeEvidence(worst.NoteOutcomes)}{(run.Completed && !contaminated && report.CaptureCoverage == 1.0 ? "全曲 Flick 按音符计：" : "有效样本 Flick 按音符计：")}{Counts(report.NoteOutcomes.Flick)}。" +
                     $"同类 {item.Occurrences} 段合计：小 E {item.Small} · Near {item.Near} · Break {item.Break}；明显失误 {item.FailingOccurrences} 段。" +
                     (item.FailingOccurrences >= 2 ? "多段复现，优先练习。" : item.FailingOccurrences == 1 ? "单段证据，暂不认定为稳定弱项。" : "目前仅轻微失误，暂不认定为稳定弱项。") +
-                    (memory_item == null ? "尚无历史对照。" : $"历史 {memory_item.Songs} 次，权重 {history:0.00}×。") +
+                    (memoryItem == null ? "尚无历史对照。" : $"历史 {memoryItem.Songs} 次，权重 {history:0.00}×。") +
                     " 判定权重 0.35 / 1 / 2.2，短暂异常另行降权。" +
                     $"核心段 {worst.Start:0.0}–{worst.End:0.0} 秒，采集 {worst.Observed}/{worst.Expected} 个音符；" +
                     "建议区间含前后缓冲，缓冲音符不计入核心段。配置名描述组合，不等于该类型出错；长条取单音符最差判定，不等于官方持续判定总数。"
@@ -225,11 +225,11 @@ public static class CoachingAnalysis
         {
             int end = Math.Min(order.Count, start + 8);
             int jumps = 0, reversals = 0, stacks = 0, side = 0, holds = 0, sky = 0, flicks = 0, keyboard = 0;
-            double directionSign = 0, previous = 0, end_time = 0; var spacing = new List<double>();
+            double directionSign = 0, previous = 0, endTime = 0; var spacing = new List<double>();
             float minLane = 99, maxLane = -99; PracticeNote previousNote = default; bool havePrevious = false;
             for (int k = start; k < end; k++)
             {
-                var note = notes[order[k]]; end_time = Math.Max(end_time, Math.Max(note.Start, note.End));
+                var note = notes[order[k]]; endTime = Math.Max(endTime, Math.Max(note.Start, note.End));
                 if (note.Kind == PracticeNoteKind.Flick) flicks++; else if (CoachingPatterns.SkyInput(note)) sky++;
                 if (CoachingPatterns.KeyboardInput(note))
                 {
@@ -254,15 +254,15 @@ public static class CoachingAnalysis
             // For example, a median of 0.15 s gives density 3, high.
             double interval = spacing.Count == 0 ? 0.5 : Median(spacing);
             int density = interval < 0.12 ? 4 : interval < 0.20 ? 3 : interval < 0.35 ? 2 : interval < 0.60 ? 1 : 0;
-            string densityKey = density >= 3 ? "高密度" : density == 2 ? "中密度" : "低密度";
+            string densityLabel = density >= 3 ? "高密度" : density == 2 ? "中密度" : "低密度";
             string type = keyboard > 0 && sky + flicks > 0 ? "天地配合" : keyboard == 0 ? (flicks > 0 ? "Flick段" : "空域段") : side >= 3 ? "侧轨组合" : holds >= 3 ? "长键衔接" : stacks >= 3 ? "多押组合" : jumps >= 4 ? "同轨连打" : reversals >= 3 ? "交互连打" : maxLane - minLane >= 3 ? "跨轨移动" : "顺序短键";
-            var mouseContext = CoachingMouseContext.Analyze(notes, order, Math.Max(0, notes[order[start]].Start - 0.6), end_time + 0.6);
-            var holdContext = CoachingHoldContext.Analyze(notes, order, Math.Max(0, notes[order[start]].Start - 0.6), end_time + 0.6);
+            var mouseContext = CoachingMouseContext.Analyze(notes, order, Math.Max(0, notes[order[start]].Start - 0.6), endTime + 0.6);
+            var holdContext = CoachingHoldContext.Analyze(notes, order, Math.Max(0, notes[order[start]].Start - 0.6), endTime + 0.6);
             // This key identifies patterns in stored memory. Changing its format orphans all
             // learned entries.
             var key = $"v4-holds/{type}/{density}/{Math.Min(2, stacks)}/{(keyboard > 0 && maxLane - minLane >= 3 ? 1 : 0)}/{Math.Min(2, holds)}/{Math.Min(2, sky)}/{Math.Min(2, flicks)}/{mouseContext.Key}/{holdContext.Key}";
-            var label = $"{type} · {densityKey}";
-            var phrase = new Phrase { Key = key, Label = label, Start = notes[order[start]].Start, End = end_time, Expected = end - start, OrderOffset = start };
+            var label = $"{type} · {densityLabel}";
+            var phrase = new Phrase { Key = key, Label = label, Start = notes[order[start]].Start, End = endTime, Expected = end - start, OrderOffset = start };
             phrases.Add(phrase);
             for (int k = start; k < end; k++) byNote[order[k]] = phrase;
         }

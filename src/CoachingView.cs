@@ -390,7 +390,7 @@ namespace InFalsusPractice
                 : $"有效早晚样本 {_report.TimingSamples} 次";
             // Coverage is shown only when some notes were captured but not all of them were
             // usable.
-            string meta2 = _report.CaptureCoverage < 1d && _report.ObservedNotes > 0
+            string coverage = _report.CaptureCoverage < 1d && _report.ObservedNotes > 0
                 ? FormattableString.Invariant(
                     $"有效覆盖 {_report.CaptureCoverage * 100d:0.0}%  ·  排除 {_report.ExcludedCaptureNotes} 枚")
                 : null;
@@ -399,14 +399,14 @@ namespace InFalsusPractice
             if (LocalText.Language == UiLanguage.English)
             {
                 Text(14f, 115f, StatsWidth, 22f, meta, _small, Muted);
-                if (meta2 != null)
-                    Text(14f, 145f, StatsWidth, 22f, meta2, _small, Muted);
+                if (coverage != null)
+                    Text(14f, 145f, StatsWidth, 22f, coverage, _small, Muted);
             }
             else
             {
-                DrawStatsBlock(115f, meta2 == null
+                DrawStatsBlock(115f, coverage == null
                     ? new[] { (meta, Muted) }
-                    : new[] { (meta, Muted), (meta2, Muted) });
+                    : new[] { (meta, Muted), (coverage, Muted) });
             }
             // TimingDisplay is preferred, then TimingEvidence, then the summary.
             string evidenceSource = !string.IsNullOrEmpty(_report.TimingDisplay)

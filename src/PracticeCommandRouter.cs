@@ -27,10 +27,10 @@ public sealed class PracticeCommandRouter {
             // goes on to the next one.
             if (queued.RunId != run || queued.ShortcutEpoch != shortcutEpoch) continue;
             var t = queued.Command.Type;
-            var editOrFreshKey = t is PracticeCommandType.ToggleShortcuts or PracticeCommandType.BeginShortcutCapture or PracticeCommandType.CancelShortcutCapture or PracticeCommandType.ClearShortcut or PracticeCommandType.ResetShortcuts or PracticeCommandType.SetLanguage;
+            var editCommand = t is PracticeCommandType.ToggleShortcuts or PracticeCommandType.BeginShortcutCapture or PracticeCommandType.CancelShortcutCapture or PracticeCommandType.ClearShortcut or PracticeCommandType.ResetShortcuts or PracticeCommandType.SetLanguage;
             // While the shortcut editor is open, only editing and panel-visibility commands get
             // through; everything else is discarded rather than kept for later.
-            if (editorOpen && !editOrFreshKey && !(t is PracticeCommandType.TogglePanel or PracticeCommandType.PanelClosed or PracticeCommandType.HideInterface)) continue;
+            if (editorOpen && !editCommand && !(t is PracticeCommandType.TogglePanel or PracticeCommandType.PanelClosed or PracticeCommandType.HideInterface)) continue;
             return true;
         }
         queued = default;
