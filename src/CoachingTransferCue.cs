@@ -43,19 +43,19 @@ namespace InFalsusPractice
         /// </summary>
         public static CoachingTransferCue Create(IReadOnlyList<PracticeNote> notes, int focus)
         {
-            var n0 = notes[focus]; double t0 = n0.Start; bool kb = CoachingPatterns.KeyboardInput(n0);
-            var c = new CoachingTransferCue { Time = Ms(t0), End = Ms(Math.Max(t0, n0.End)), Kind = InputKind(n0), Mask = kb ? CoachingConstraints.KeyboardMask(n0) : 0 };
+            var focusNote = notes[focus]; double t0 = focusNote.Start; bool keyboard = CoachingPatterns.KeyboardInput(focusNote);
+            var c = new CoachingTransferCue { Time = Ms(t0), End = Ms(Math.Max(t0, focusNote.End)), Kind = InputKind(focusNote), Mask = keyboard ? CoachingConstraints.KeyboardMask(focusNote) : 0 };
             // The gap starts at .201 s, so a hold tail is recorded only if it ended within about
             // 200 ms before t0. The split flag stays true only while the chord is made of distinct
             // single keys and no hold starts on t0.
-            var sim = new List<int>(); double gap = .201; int simChord = 0, tag = 0; bool split = true;
+            var heldMasks = new List<int>(); double gap = .201; int chordTaps = 0, sameInstantKeys = 0; bool split = true;
             foreach (var n in notes)
             {
                 bool k = CoachingPatterns.KeyboardInput(n);
                 if (n.Kind == PracticeNoteKind.Hold && k)
                 {
                     int m = CoachingConstraints.KeyboardMask(n);
-                    if (n.Start <= t0 && n.End > t0) sim.Add(m);
+                    if (n.Start <= t0 && n.End > t0) heldMasks.Add(m);
                     if (n.Start < t0 - .0005 && n.End <= t0)
                     { double g = t0 - n.End; if (g < gap) { gap = g; c.Tail = Ms(n.End); c.TailMask = m; } else if (g == gap && Ms(n.End) == c.Tail) c.TailMask = 0; }
                     if (n.Start > t0 + .0005 && n.Start <= t0 + .4)
@@ -67,10 +67,10 @@ namespace InFalsusPractice
                     if (n.Kind != PracticeNoteKind.Flick && n.Start <= t0 && n.End > t0) c.Field = true;
                     if (n.Start > t0 + .0005 && (c.Mouse < 0 || Ms(n.Start) < c.Mouse)) { c.Mouse = Ms(n.Start); c.MouseKind = InputKind(n); }
                 }
-                if (k == kb && (k || CoachingPatterns.SkyInput(n)))
+                if (k == keyboard && (k || CoachingPatterns.SkyInput(n)))
                 {
                     // Keep neighbours on the exact same stream as the pressed note.
-                    if (k && Math.Abs(n.Start - t0) <= .0005) tag++;
+                    if (k && Math.Abs(n.Start - t0) <= .0005) sameInstantKeys++;
                     // Holds that are already pressed through t0 are skipped here, because they
                     // feed Holds rather than Previous or Next.
                     if (n.Kind != PracticeNoteKind.Hold || !(n.Start < t0 - .0005 && n.End > t0))
@@ -83,17 +83,17 @@ namespace InFalsusPractice
                         if (n.Start > t0 + .0005 && n.Start <= t0 + 2 && (c.Next < 0 || when < c.Next)) { c.Next = when; c.NextMask = k ? CoachingConstraints.KeyboardMask(n) : 0; c.NextKind = InputKind(n); }
                         else if (n.Start > t0 + .0005 && when == c.Next) { c.NextMask |= k ? CoachingConstraints.KeyboardMask(n) : 0; c.NextKind = 5; }
                         if (k && n.Kind == PracticeNoteKind.Tap && Math.Abs(n.Start - t0) <= .0005)
-                        { int m = CoachingConstraints.KeyboardMask(n); split &= Single(m) && (c.Chord & m) == 0; c.Chord |= m; simChord++; }
+                        { int m = CoachingConstraints.KeyboardMask(n); split &= Single(m) && (c.Chord & m) == 0; c.Chord |= m; chordTaps++; }
                     }
                 }
             }
             // The tail is kept only when exactly one keyboard note sits on t0, because with a
             // chord the tail cannot be tied to one key.
-            if (tag != 1) c.Tail = -1;
+            if (sameInstantKeys != 1) c.Tail = -1;
             // The chord is kept only when exactly two distinct single-key taps start on t0.
             // Otherwise it falls back to the focus mask.
-            if (simChord != 2 || !split) c.Chord = c.Mask;
-            c.Holds = sim.OrderBy(x => x).ToArray();
+            if (chordTaps != 2 || !split) c.Chord = c.Mask;
+            c.Holds = heldMasks.OrderBy(x => x).ToArray();
             return c;
         }
         /// <summary>
