@@ -243,7 +243,7 @@ namespace InFalsusPractice {
         /// Only single-width floor taps on lanes 1 to 4 qualify. Lane position may be off by up to
         /// 0.12.
         /// </summary>
-        static bool PlainTap(PracticeNote n,out int lane){lane=(int)Math.Round((double)n.Lane);
+        static bool PlainTap(PracticeNote n,out int lane){lane=(int)Math.Round(n.Lane);
             return n.Kind==PracticeNoteKind.Tap&&n.Surface==PracticeNoteSurface.Floor&&Math.Max(1,n.Width)<=1.15f
                 &&lane>=1&&lane<=4&&Math.Abs(n.Lane-lane)<.12f;}
         /// <summary>

@@ -188,7 +188,7 @@ public static class ProjectionRaster
     private static uint Tint(uint color, float light)
     {
         var r = color & 0xffu; var g = color >> 8 & 0xffu; var b = color >> 16 & 0xffu;
-        return (uint)(r + (uint)((255 - r) * light) | (g + (uint)((255 - g) * light) << 8) | (b + (uint)((255 - b) * light) << 16) | (color & 0xff000000u));
+        return r + (uint)((255 - r) * light) | (g + (uint)((255 - g) * light) << 8) | (b + (uint)((255 - b) * light) << 16) | (color & 0xff000000u);
     }
 
     // fractional coverage in [clipLeft, clipRight)

@@ -76,7 +76,7 @@ namespace InFalsusPractice
         {
             // Rules are at least 1 pixel thick. Each covered pixel row gets alpha scaled by its
             // fractional coverage, which gives anti-aliased lines clipped to the lanes.
-            int thickness = Math.Max(1, (int)Math.Round((double)requestedThickness));
+            int thickness = Math.Max(1, (int)Math.Round(requestedThickness));
             int first = (int)Math.Floor(centre - thickness * 0.5);
             int last = (int)Math.Ceiling(centre + thickness * 0.5);
             for (int row = first; row < last; row++)
@@ -121,7 +121,7 @@ namespace InFalsusPractice
             if (!float.IsFinite(wheel) || wheel == 0) return;
             // Observe is called here only for its effect on _motion, so the wheel step builds on
             // the current motion state. The result itself is thrown away.
-            double _ = PresentationTime(state);
+            _ = PresentationTime(state);
             var timing = state.Timing;
             // Scrolling works in display position rather than seconds, anchored on the selected
             // time or else the playhead. One wheel unit moves the anchor by 1/30 of the clamped
@@ -392,7 +392,7 @@ namespace InFalsusPractice
         /// The fallback raster is 144 pixels wide at 4 bytes per pixel, times FallbackHeight rows.
         /// </summary>
         public long ProjectionTextureBytes => _tileBytes +
-            (_projectionTexture == null ? 0 : 144L * _rasterCache.FallbackHeight * 4);
+            (_projectionTexture == null ? 0 : ProjectionTileCache.FallbackWidth * _rasterCache.FallbackHeight * 4L);
 
         public void PrepareProjection(IReadOnlyList<PracticeNote> notes, double duration)
         {
@@ -450,7 +450,7 @@ namespace InFalsusPractice
             // The fallback texture must exist before any tile is taken. Until it exists, tiles
             // stay queued in the cache, and without it nothing is drawn at all.
             if (_projectionTexture == null && _rasterCache.TryTakeFallback(out uint[] fallback))
-                _projectionTexture = UploadRaster(fallback, 144,
+                _projectionTexture = UploadRaster(fallback, ProjectionTileCache.FallbackWidth,
                     _rasterCache.FallbackHeight);
             if (_projectionTexture != null && _rasterCache.TryTake(out ProjectionTile tile))
             {
@@ -458,12 +458,12 @@ namespace InFalsusPractice
                 {
                     // Tile uploads are 1028 rows high while the time step per row uses 1024. For
                     // example, a width of 144 costs 144 * 1028 * 4 = 592,128 bytes of RGBA32.
-                    long incomingBytes = tile.Key.Width * 1028L * 4;
+                    long incomingBytes = tile.Key.Width * ProjectionTileCache.TileHeight * 4L;
                     if (EvictFor(incomingBytes))
                     {
                         try
                         {
-                            Texture2D texture = UploadRaster(tile.Pixels, tile.Key.Width, 1028);
+                            Texture2D texture = UploadRaster(tile.Pixels, tile.Key.Width, ProjectionTileCache.TileHeight);
                             _tileTextures.Add(tile.Key, new TileTexture
                             {
                                 Texture = texture, Used = ++_textureClock, Bytes = incomingBytes
@@ -486,7 +486,7 @@ namespace InFalsusPractice
 
             // Each tile row covers 1024 / requestedHeight seconds of chart time. Its texture spans
             // 1028 / requestedHeight seconds, so neighbouring tiles overlap at their edges.
-            double rows = 1024.0 / requestedHeight;
+            double rows = ProjectionTileCache.CoreRows / (double)requestedHeight;
             int firstRow = Math.Max(0, (int)Math.Floor(Math.Max(0, window.Start) / rows));
             int lastRow = (int)Math.Floor((Math.Min(duration, window.End) - 1e-9) / rows);
             GUI.BeginGroup(lanes);
@@ -502,7 +502,7 @@ namespace InFalsusPractice
                     {
                         cached.Used = ++_textureClock;
                         DrawRasterInterval(lanes, window, start, end, key.RasterStart,
-                            1028.0 / requestedHeight, cached.Texture);
+                            ProjectionTileCache.TileHeight / (double)requestedHeight, cached.Texture);
                     }
                     else DrawRasterInterval(lanes, window, start, end, 0, duration, _projectionTexture);
                 }
@@ -533,7 +533,7 @@ namespace InFalsusPractice
             // tiles the cache reports as not visible are evicted, oldest Used stamp first. If
             // nothing more can be evicted, false is returned and the caller drops the incoming
             // tile.
-            while (ProjectionTextureBytes + incoming > 16777216L)
+            while (ProjectionTextureBytes + incoming > ProjectionTileCache.MaximumTextureBytes)
             {
                 bool found = false;
                 ProjectionTileKey oldest = default;
