@@ -60,9 +60,9 @@ public sealed class ControlPanelWidget:PracticeWidget{
   // 左列：先倍速、再变调、再播/停。
   GUI.enabled=canControl;
   Label(14,91,110,20,state.Enabled?"播放倍速":"已记忆倍速",_small,Muted);
-  Label(162,88,84,24,Clamp(state.Speed,.4,1.2).ToString("0.00",CultureInfo.InvariantCulture)+"×",_number,Cyan);
+  Label(162,88,84,24,Clamp(state.Speed,PracticeSession.MinimumSpeed,PracticeSession.MaximumSpeed).ToString("0.00",CultureInfo.InvariantCulture)+"×",_number,Cyan);
   // 倍速滑块：连续可调（0.4~1.2）。
-  float nextSpeed=SafeSlider(R(14,114,232,17),(float)Clamp(state.Speed,.4,1.2),.4f,1.2f);
+  float nextSpeed=SafeSlider(R(14,114,232,17),(float)Clamp(state.Speed,PracticeSession.MinimumSpeed,PracticeSession.MaximumSpeed),(float)PracticeSession.MinimumSpeed,(float)PracticeSession.MaximumSpeed);
   // Differences under half a hundredth are treated as slider noise. The sent value is rounded to
   // two decimals, e.g. 0.7462 becomes 0.75.
   if(canControl&&Math.Abs(nextSpeed-state.Speed)>.0049)Emit(send,PracticeCommandType.SetSpeed,Math.Round(nextSpeed,2));

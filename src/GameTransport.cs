@@ -58,7 +58,7 @@ public sealed partial class GameTransport:IPracticeTransport{
  /// Speeds outside 0.4 to 1.2 are clamped. Hard fail is switched off on every call, including the
  /// early return for an unchanged speed.
  /// </summary>
- public void SetSpeed(double speed){speed=Math.Clamp(speed,.4,1.2);if(!Ready)return;changed=true;restoreAfterControl=false;GameScene._DN._UEA._aCb=false;ApplyCalibration(this.speed);if(SeekError==null&&Math.Abs(speed-this.speed)<.0001&&(!Busy&&Math.Abs(audio!._dvA._IvA-speed)<.0001||Busy))return;this.speed=speed;ApplyCalibration(this.speed);if(Busy){RestartAudioPreparation();return;}if(feedbackPending)return;if(HasScheduledStart()){ApplyPitch();ChangeScheduledSpeed();return;}BeginControl(audio!._miA()+Offset,!audio._IiA());}
+ public void SetSpeed(double speed){speed=Math.Clamp(speed,PracticeSession.MinimumSpeed,PracticeSession.MaximumSpeed);if(!Ready)return;changed=true;restoreAfterControl=false;GameScene._DN._UEA._aCb=false;ApplyCalibration(this.speed);if(SeekError==null&&Math.Abs(speed-this.speed)<.0001&&(!Busy&&Math.Abs(audio!._dvA._IvA-speed)<.0001||Busy))return;this.speed=speed;ApplyCalibration(this.speed);if(Busy){RestartAudioPreparation();return;}if(feedbackPending)return;if(HasScheduledStart()){ApplyPitch();ChangeScheduledSpeed();return;}BeginControl(audio!._miA()+Offset,!audio._IiA());}
  /// <summary>
  /// An open pause layer always forces paused, whatever the caller asked for.
  /// </summary>

@@ -92,7 +92,7 @@ public sealed class PitchPreserver {
         // Each of the two stages applies the square root, so together they undo the pitch change
         // of 1/speed; speed is clamped to 0.4–1.2 first, e.g. 0.5 gives about 1.414 per stage, 2
         // in total.
-        var correction = (float)Math.Sqrt(1d / Math.Clamp(speed, 0.4d, 1.2d));
+        var correction = (float)Math.Sqrt(1d / Math.Clamp(speed, PracticeSession.MinimumSpeed, PracticeSession.MaximumSpeed));
         Check(_setFloat(_first, 0, correction), "Pitch correction");
         Check(_setFloat(_second, 0, correction), "Pitch correction");
     }
