@@ -445,7 +445,7 @@ namespace InFalsusPractice
         {
             // The table holds exactly ten entries. The first three must be bound, no binding may
             // repeat, and unbound entries are allowed past index 2.
-            if (bindings == null || bindings.Length != 10) throw new ArgumentException("Invalid shortcut table");
+            if (bindings == null || bindings.Length != PracticeShortcuts.Count) throw new ArgumentException("Invalid shortcut table");
             byte[] original = File.Exists(path) ? File.ReadAllBytes(path) : Array.Empty<byte>();
             // A UTF-8 byte order mark is detected and kept when the file is written back.
             bool preamble = original.Length >= 3 && original[0] == 0xef && original[1] == 0xbb && original[2] == 0xbf;

@@ -24,7 +24,7 @@ public sealed class Plugin : BasePlugin
     public static ManualLogSource Logger = null!;
     public static ConfigEntry<bool> EnabledSetting = null!;
     public static ConfigEntry<double> SpeedSetting = null!;
-    public static ConfigEntry<double> RestSetting = null!;
+    public static ConfigEntry<double> CountdownSetting = null!;
     public static ConfigEntry<bool> PreservePitchSetting = null!;
     public static ConfigEntry<bool> RightSideSetting = null!;
     public static ConfigEntry<bool> HideOnScreenshotSetting = null!;
@@ -47,7 +47,7 @@ public sealed class Plugin : BasePlugin
         _config = Config;
         EnabledSetting = Config.Bind("Practice", "Enabled", false, "练习模式（每次启动时关闭）");
         SpeedSetting = Config.Bind("Practice", "Speed", 1.0, "练习倍速，0.4–1.2");
-        RestSetting = Config.Bind("Practice", "Countdown", 2.0, "循环间倒计时秒数，0–5");
+        CountdownSetting = Config.Bind("Practice", "Countdown", 2.0, "循环间倒计时秒数，0–5");
         PreservePitchSetting = Config.Bind("Practice", "PreservePitch", false, "变速时保持音高");
         RightSideSetting = Config.Bind("Interface", "RightSide", false, "预览与面板放在右侧");
         HideOnScreenshotSetting = Config.Bind("Interface", "HideOnScreenshot", true, "按截图键时自动隐藏界面");

@@ -64,13 +64,13 @@ public sealed class PracticeBehaviour : MonoBehaviour
         _visibility.AutoHide = Plugin.HideOnScreenshotSetting.Value;
         _enqueueAction = EnqueueCommand;
         _shortcuts = new PracticeShortcuts(key => (GetAsyncKeyState(key) & 0x8000) != 0, Plugin.SaveShortcuts);
-        string[] labels = new string[10];
+        string[] labels = new string[PracticeShortcuts.Count];
         for (int index = 0; index < labels.Length; index++) labels[index] = Plugin.ShortcutSettings[index].Value;
         _shortcuts.Load(labels);
         _snapshot.Shortcuts = _shortcuts;
         StatusOverlay.Start(message => Plugin.Logger.LogInfo(message));
         _session.SetSpeed(Plugin.SpeedSetting.Value);
-        _session.SetCountdown(Plugin.RestSetting.Value);
+        _session.SetCountdown(Plugin.CountdownSetting.Value);
         _session.SetPreservePitch(Plugin.PreservePitchSetting.Value);
         Plugin.EnabledSetting.Value = false;
     }
@@ -624,7 +624,7 @@ public sealed class PracticeBehaviour : MonoBehaviour
                             _session.SetLoop(!_session.LoopEnabled); break;
                         case PracticeCommandType.SetCountdown:
                             _session.SetCountdown(command.Value);
-                            Plugin.RestSetting.Value = _session.CountdownSeconds; break;
+                            Plugin.CountdownSetting.Value = _session.CountdownSeconds; break;
                         case PracticeCommandType.TogglePause:
                             _session.SetPaused(!_session.UserPaused, now); break;
                         case PracticeCommandType.RestartLoop:

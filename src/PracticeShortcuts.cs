@@ -76,10 +76,7 @@ namespace InFalsusPractice
             var values = (ShortcutChord[])_bindings.Clone(); values[index] = chord; if (!Save(values)) { Message = "保存失败，原绑定已保留。"; CancelCapture(); return false; }
             _bindings[index] = chord; Refresh(); Message = "已保存：" + Names[index]; CancelCapture(); Epoch++; return true;
         }
-        /// <summary>
-        /// Ctrl maps to 1 and Alt to 2; Shift uses the enum's own flag value.
-        /// </summary>
-        private ShortcutModifiers Modifiers => (ShortcutModifiers)((_current[17] ? 1 : 0) | (_current[18] ? 2 : 0) | (byte)(_current[16] ? ShortcutModifiers.Shift : ShortcutModifiers.None));
+        private ShortcutModifiers Modifiers => (_current[17] ? ShortcutModifiers.Ctrl : ShortcutModifiers.None) | (_current[18] ? ShortcutModifiers.Alt : ShortcutModifiers.None) | (_current[16] ? ShortcutModifiers.Shift : ShortcutModifiers.None);
         public ShortcutAction? Poll(bool focused, bool canEdit)
         {
             if (!focused) { if (Capturing) { CancelCapture(); Message = "失去焦点，本次修改已取消。"; } _focused = false; _needRelease = true; return null; }
