@@ -117,7 +117,7 @@ public sealed class PracticeBehaviour : MonoBehaviour
             if (scene == null || scene.Pointer != instance._scenePointer ||
                 GameScene._DN?.Pointer != __instance.Pointer) return;
             int state = (int)scene._lN;
-            if (state != 3 || instance._session.Transport is not GameTransport transport ||
+            if (state != (int)GameSceneState.Playing || instance._session.Transport is not GameTransport transport ||
                 instance._notes.Count == 0 || transport.BlocksGameplay ||
                 (scene._gN?.Pointer ?? IntPtr.Zero) != transport.AudioPointer) return;
             double capturedTime = transport.ObservedTime;
@@ -428,7 +428,7 @@ public sealed class PracticeBehaviour : MonoBehaviour
                 MakeSnapshot(true, now); _nextObservation = now + 1.0 / 30.0;
             }
             else if (!_songEnded) RefreshPlaybackSnapshot(now);
-            if (!_songEnded && sceneState == 3 && double.IsFinite(_snapshot.Time))
+            if (!_songEnded && sceneState == (int)GameSceneState.Playing && double.IsFinite(_snapshot.Time))
                 _coaching.LastPlayingTime = Math.Max(
                     _coaching.LastPlayingTime, _snapshot.Time);
         }
@@ -766,7 +766,7 @@ public sealed class PracticeBehaviour : MonoBehaviour
     [HideFromIl2Cpp]
     private void ObserveCoachingInterruptions(int state, double now)
     {
-        if (!Plugin.CoachingSetting.Value || state != 3 || _songEnded ||
+        if (!Plugin.CoachingSetting.Value || state != (int)GameSceneState.Playing || _songEnded ||
             _intro.Waiting(_scene, state)) return;
         _coaching.Interruptions.Observe(
             GameScene._DN?._WEA ?? _snapshot.Time,
@@ -789,7 +789,7 @@ public sealed class PracticeBehaviour : MonoBehaviour
                 // a state change.
                 if (currentScene != null &&
                     currentScene.Pointer != _scenePointer ||
-                    (_songEnded && state >= 0 && state < 3 ||
+                    (_songEnded && state >= 0 && state < (int)GameSceneState.Playing ||
                     _interface.ObserveSceneState(state)))
                 {
                     _newRun = true;
