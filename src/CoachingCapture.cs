@@ -102,7 +102,7 @@ public sealed class CoachingCapture {
     }
 
     private void Bind(LogicalNotePlayer player, IReadOnlyList<PracticeNote> notes) {
-        if (notes.Count > 30_000) throw new InvalidOperationException("谱面数量超过分析上限");
+        if (notes.Count > CoachingAnalysis.MaximumNotes) throw new InvalidOperationException("谱面数量超过分析上限");
         // Copies the list unless it is already a NoteBuffer, so later changes by the caller cannot
         // shift indexes.
         _notes = notes is NoteBuffer ? notes : CopyNotes(notes);
