@@ -209,8 +209,8 @@ public static class CoachingLibrary
         // third part that is zero or a power of two (such as 8 or 10), and an empty fourth part.
         string?[] path = key?.Split(':') ?? [];
         return path.Length == 4 && path[0] == "s1" && path[3]!.Length == 0 &&
-            int.TryParse(path[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int end) &&
-            (end == 0 || (end & (end - 1)) == 0);
+            int.TryParse(path[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int held) &&
+            (held == 0 || (held & (held - 1)) == 0);
     }
 
     internal static bool ScenarioMatches(JsonElement chart, JsonElement entry, string? source)
