@@ -286,7 +286,7 @@ public static class ProjectionRaster
             var coverage = (float)Math.Clamp(Math.Min(yExact + tolerance, row + 1) - Math.Max(yExact - tolerance, row), 0, 1);
             // The outer 30 percent of a head's half-height is lightened by up to 0.35.
             var distance = Math.Abs((row + 0.5 - yExact) / Math.Max(1e-6, tolerance)); var c = Tint(color, (float)(0.35 * Math.Clamp((distance - 0.7) / 0.3, 0, 1)));
-            var alpha = (uint)Math.Clamp((int)Math.Round((double)((sky ? 112 : 255) * coverage)), 0, 255);
+            var alpha = (uint)Math.Clamp((int)Math.Round((sky ? 112 : 255) * coverage), 0, 255);
             Rect(pixels, width, height, left + 0.5f, row, Math.Max(1, halfW * 2f - 1), 1, c & 0xffffffu | alpha << 24, surfaceLeft, surfaceRight, true);
         }
         if (n.Kind == PracticeNoteKind.Flick)
