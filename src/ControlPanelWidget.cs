@@ -11,7 +11,7 @@ namespace InFalsusPractice;
 public sealed class ControlPanelWidget:PracticeWidget{
  public ControlPanelWidget(IPreviewSelection selection):base(selection){}
  public void Draw(PracticeSnapshot state,Action<PracticeCommand>send,bool canControl,float panelHeight,bool projectionVisible){
-  TrackPointer(R(0,0,748,panelHeight));TechPanel(R(0,0,748,panelHeight),Cyan,.92f);Fill(R(14,39,720,1),new Color(.25f,.53f,.64f,.30f));
+  TrackPointer(R(0,0,ProjectionLayout.ControlWidth,panelHeight));TechPanel(R(0,0,ProjectionLayout.ControlWidth,panelHeight),Cyan,.92f);Fill(R(14,39,720,1),new Color(.25f,.53f,.64f,.30f));
   Label(14,12,104,24,"练习控制",_title,Ink,true);
   bool editing=state.Shortcuts?.EditorOpen==true;
   // While the shortcut editor is open, the preview toggle is disabled. Enabled is restored before
@@ -29,7 +29,7 @@ public sealed class ControlPanelWidget:PracticeWidget{
   Label(projectionVisible?130:246,14,projectionVisible?296:180,20,state.SongTitle,_small,Muted,false);
   // The editor replaces the control view entirely. Panel mouse input is consumed here too, so
   // clicks on the editor do not reach the game.
-  if(editing){DrawShortcutEditor(state,send,panelHeight);ConsumePanelMouse(R(0,0,748,panelHeight));return;}
+  if(editing){DrawShortcutEditor(state,send,panelHeight);ConsumePanelMouse(R(0,0,ProjectionLayout.ControlWidth,panelHeight));return;}
   // Clamping keeps the time readout inside 0..duration even if the reported time overshoots or
   // goes negative.
   double duration=ValidDuration(state.Duration),now=Clamp(state.Time,0,duration);
@@ -41,7 +41,7 @@ public sealed class ControlPanelWidget:PracticeWidget{
   Label(14,panelHeight-16,720,14,state.Shortcuts?.PanelHint??"F8 控制 · F9 练习开关 · F10 隐藏 / 恢复",_tiny,Muted);
   // Mouse input over the panel is only swallowed while practice is enabled; otherwise clicks pass
   // through to the game.
-  if(state.Enabled)ConsumePanelMouse(R(0,0,748,panelHeight));
+  if(state.Enabled)ConsumePanelMouse(R(0,0,ProjectionLayout.ControlWidth,panelHeight));
  }
  void MapModeButton(float x,float y,float width,string title,ProjectionSelectionMode mode){if(Button(x,y,width,25,title,Selection.Mode==mode?Cyan:Muted))Selection.SelectMode(mode);}
  void DrawPreviewActions(Action<PracticeCommand>send,bool canControl){

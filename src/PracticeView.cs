@@ -43,7 +43,7 @@ namespace InFalsusPractice
                 bool drawProjection = state.InGameplay && !state.IntroVisible && !state.ProjectionHidden && layout.ProjectionHeight >= 98;
                 // Input over the preview is consumed only while practice is on, so the game
                 // receives clicks otherwise.
-                if (drawProjection) { Projection.TrackPointer(Projection.R(0, 0, 272, layout.ProjectionHeight)); Projection.Draw(state, send, activeControl, layout.ProjectionHeight); if (state.Enabled) Projection.ConsumeInput(Projection.R(0, 0, 272, layout.ProjectionHeight)); }
+                if (drawProjection) { Projection.TrackPointer(Projection.R(0, 0, ProjectionLayout.Width, layout.ProjectionHeight)); Projection.Draw(state, send, activeControl, layout.ProjectionHeight); if (state.Enabled) Projection.ConsumeInput(Projection.R(0, 0, ProjectionLayout.Width, layout.ProjectionHeight)); }
                 if (!drawProjection) Projection.ReleaseInput();
                 Projection.DrawCenterCountdown(state);
                 if (!state.PanelVisible)
@@ -51,7 +51,7 @@ namespace InFalsusPractice
                     // With the panel closed, a visible preview replaces the small status entry
                     // button.
                     if (drawProjection) return;
-                    var entry = new Rect(layout.EntryLeft, layout.EntryTop, 116 * scale, 23 * scale); Projection.TrackPointer(entry);
+                    var entry = new Rect(layout.EntryLeft, layout.EntryTop, ProjectionLayout.EntryWidth * scale, ProjectionLayout.EntryHeight * scale); Projection.TrackPointer(entry);
                     if (Projection.PracticeStatusButton(entry, state.Enabled, state.HideStatusFromCapture)) send(new PracticeCommand(PracticeCommandType.TogglePanel, 0));
                     if (state.Enabled) Projection.ConsumeInput(entry); return;
                 }

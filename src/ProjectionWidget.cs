@@ -93,13 +93,13 @@ namespace InFalsusPractice
 
         public void Draw(PracticeSnapshot state, Action<PracticeCommand> send, bool canControl, float height)
         {
-            var panel = R(0, 0, 272, height);
+            var panel = R(0, 0, ProjectionLayout.Width, height);
             ScrollProjectionPreview(panel, state, canControl);
             TechPanel(panel, Cyan, .87f);
 
             // The header buttons are disabled while the shortcut editor is open.
             GUI.enabled = state.Shortcuts?.EditorOpen != true;
-            if (PracticeStatusButton(R(8, 6, 116, 23), state.Enabled, state.HideStatusFromCapture))
+            if (PracticeStatusButton(R(ProjectionLayout.EntryInset, ProjectionLayout.EntryRowTop, ProjectionLayout.EntryWidth, ProjectionLayout.EntryHeight), state.Enabled, state.HideStatusFromCapture))
                 Emit(send, PracticeCommandType.TogglePractice, 0);
             if (Button(214, 6, 50, 23, state.PanelVisible ? "收起" : "控制", Muted))
                 Emit(send, PracticeCommandType.TogglePanel, 0);
