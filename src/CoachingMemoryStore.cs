@@ -38,7 +38,7 @@ public static class CoachingMemoryStore {
             if (parsed is null || parsed.Version != 1 || parsed.Patterns is null) return new();
             parsed.Patterns = Newest(parsed.Patterns);
             // Entries are sorted newest first, so this cut keeps the 256 most recent.
-            if (parsed.Patterns.Count > 256) parsed.Patterns.RemoveRange(256, parsed.Patterns.Count - 256);
+            if (parsed.Patterns.Count > CoachingAnalysis.MaximumPatterns) parsed.Patterns.RemoveRange(CoachingAnalysis.MaximumPatterns, parsed.Patterns.Count - CoachingAnalysis.MaximumPatterns);
             return parsed;
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException) {
             return new();
@@ -67,7 +67,7 @@ public static class CoachingMemoryStore {
         try {
             // Refuses more than 256 patterns instead of trimming, so the caller decides what to
             // drop.
-            if (memory is null || memory.Version != 1 || memory.Patterns is null || memory.Patterns.Count > 256) return false;
+            if (memory is null || memory.Version != 1 || memory.Patterns is null || memory.Patterns.Count > CoachingAnalysis.MaximumPatterns) return false;
             string full = Path.GetFullPath(path);
             Directory.CreateDirectory(Path.GetDirectoryName(full)!);
             temp = full + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -6,7 +6,7 @@ namespace InFalsusPractice;
 /// <summary>
 /// An in-place view of the game's 40-byte native judgement record.
 /// </summary>
-[StructLayout(LayoutKind.Explicit, Size = 40)]
+[StructLayout(LayoutKind.Explicit, Size = NativeJudgementArray.Stride)]
 public struct JudgementRecord
 {
     [FieldOffset(0)]

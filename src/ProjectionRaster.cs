@@ -113,7 +113,7 @@ public static class ProjectionRaster
             var shade = row == headTop ? Tint(color, 0.45f) : color;
             // Sky heads keep alpha 112 so the sky body beneath stays visible; other heads are
             // fully opaque.
-            shade = shade & 0xffffffu | ((sky ? 112u : 255u) << 24);
+            shade = shade & 0xffffffu | ((sky ? NotePalette.SkyHeadAlpha : 255u) << 24);
             Rect(pixels, width, height, headX, row, w, 1, shade, surfaceLeft, surfaceRight, sky);
         }
         // Flick sweep: eighteen rows directly above the head marker.
@@ -167,7 +167,7 @@ public static class ProjectionRaster
                 var edge = Math.Clamp(1.3f - dominantEdge, 0f, 1f);
                 var depth = 1f - Math.Abs(2f * body - 1f);
                 float amplitude, tint;
-                if (material == 0) { amplitude = 34f * (0.65f + 0.35f * depth) + edge * 62f; tint = edge * 0.26f; }
+                if (material == 0) { amplitude = NotePalette.SkyBodyAlpha * (0.65f + 0.35f * depth) + edge * 62f; tint = edge * 0.26f; }
                 else if (material == 1) { var brim = Math.Clamp(1f - Math.Abs(body - 0.5f) * 13f, 0f, 1f); amplitude = 125f + depth * 50f + edge * 60f; tint = brim * 0.42f + edge * 0.22f; }
                 else { amplitude = 105f + depth * 65f + edge * 90f; tint = depth * 0.18f + edge * 0.55f; }
                 var value = visible * Math.Clamp(amplitude, 0f, 255f);
@@ -286,7 +286,7 @@ public static class ProjectionRaster
             var coverage = (float)Math.Clamp(Math.Min(yExact + tolerance, row + 1) - Math.Max(yExact - tolerance, row), 0, 1);
             // The outer 30 percent of a head's half-height is lightened by up to 0.35.
             var distance = Math.Abs((row + 0.5 - yExact) / Math.Max(1e-6, tolerance)); var c = Tint(color, (float)(0.35 * Math.Clamp((distance - 0.7) / 0.3, 0, 1)));
-            var alpha = (uint)Math.Clamp((int)Math.Round((sky ? 112 : 255) * coverage), 0, 255);
+            var alpha = (uint)Math.Clamp((int)Math.Round((sky ? NotePalette.SkyHeadAlpha : 255) * coverage), 0, 255);
             Rect(pixels, width, height, left + 0.5f, row, Math.Max(1, halfW * 2f - 1), 1, c & 0xffffffu | alpha << 24, surfaceLeft, surfaceRight, true);
         }
         if (n.Kind == PracticeNoteKind.Flick)
