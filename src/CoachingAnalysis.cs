@@ -225,7 +225,7 @@ public static class CoachingAnalysis
         {
             int end = Math.Min(order.Count, start + 8);
             int jumps = 0, reversals = 0, stacks = 0, side = 0, holds = 0, sky = 0, flicks = 0, keyboard = 0;
-            double directionSign = 0, previous = 0, endTime = 0; var spacing = new List<double>();
+            double directionSign = 0, endTime = 0; var spacing = new List<double>();
             float minLane = 99, maxLane = -99; PracticeNote previousNote = default; bool havePrevious = false;
             for (int k = start; k < end; k++)
             {

@@ -80,7 +80,7 @@ namespace InFalsusPractice {
             detail.ContextEnd = Math.Max(detail.ContextEnd, steps[Math.Min(steps.Count-1,focusStep+2)].Time);
             detail.Sequence = Sequence(notes, steps, Math.Max(0,focusStep-2), Math.Min(steps.Count-1,focusStep+2));
 
-            string role = "", issue = ""; int foldStart = -1;
+            string role = ""; int foldStart = -1;
             var sky = SkyPatternAt(notes, order, major.NoteIndex);
             if (sky != null) {
                 detail.Name=sky.Name; detail.Sequence=sky.Sequence; role=sky.Role; detail.MatchRate=sky.Rate;
