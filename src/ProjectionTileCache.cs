@@ -17,13 +17,13 @@ public readonly struct ProjectionTileKey : IEquatable<ProjectionTileKey>
     /// <summary>
     /// At density 512, tile 3 covers 6.0 s to 8.0 s.
     /// </summary>
-    public double Start => Index * 1024.0 / Density;
-    public double End => (Index + 1.0) * 1024.0 / Density;
+    public double Start => (double)Index * ProjectionTileCache.CoreRows / Density;
+    public double End => (Index + 1.0) * ProjectionTileCache.CoreRows / Density;
     /// <summary>
     /// Drawing from two rows earlier lets notes near the boundary blend in seamlessly with the
     /// previous tile.
     /// </summary>
-    public double RasterStart => Start - 2.0 / Density; // two rows of overlap with the previous tile
+    public double RasterStart => Start - (double)ProjectionTileCache.Gutter / Density; // two rows of overlap with the previous tile
 
     /// <summary>
     /// Width and density are part of the key, so a resize or zoom change never reuses a tile drawn
