@@ -281,7 +281,7 @@ namespace InFalsusPractice
                 // tall, so the footer sits 8 units above the bottom. Body drawing is bounded by
                 // _footerTop.
                 float footerHeight = LineBox(_small) / _scale;
-                _footerTop = 230f - footerHeight - 8f;
+                _footerTop = CoachingLayout.Height - footerHeight - 8f;
 
                 if (_tab == 0) DrawTiming();
                 else if (_tab == 1) DrawRecommendations(recommendationCount);
@@ -740,8 +740,8 @@ namespace InFalsusPractice
                 HudArea candidate = new HudArea(
                     x,
                     y,
-                    x + 860f * _scale,
-                    y + 230f * _scale);
+                    x + CoachingLayout.Width * _scale,
+                    y + CoachingLayout.Height * _scale);
                 if (CoachingLayout.IsFree(
                         candidate,
                         Screen.width,
