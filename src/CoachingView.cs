@@ -43,7 +43,7 @@ namespace InFalsusPractice
         private static float _preferredX = -1f, _preferredY = -1f;
         private static int _bodyScroll, _bodyOverflow;
         private static bool _visible, _collapsed, _dragging, _userHidden;
-        private static int _tab, _recommendation, _nativeControl, _buttonControl, _layoutKey;
+        private static int _tab, _recommendation, _dragControl, _buttonControl, _layoutKey;
         private static float _scale = 1f, _grabX, _grabY, _footerTop;
         private static int _languageRevision = -1;
         private static CoachingLayout _layout;
@@ -724,7 +724,7 @@ namespace InFalsusPractice
                 && hit.Contains(evt.mousePosition))
             {
                 _dragging = true;
-                _nativeControl = control;
+                _dragControl = control;
                 GUIUtility.hotControl = control;
                 _grabX = evt.mousePosition.x - _layout.Area.Left;
                 _grabY = evt.mousePosition.y - _layout.Area.Top;
@@ -766,9 +766,8 @@ namespace InFalsusPractice
             int key = Screen.width * 397 ^ Screen.height ^ (_collapsed ? 1 : 0);
             if (protectedAreas != null)
             {
-                foreach (HudArea raw in protectedAreas)
+                foreach (HudArea area in protectedAreas)
                 {
-                    HudArea area = raw;
                     key = key * 397 ^ area.Left.GetHashCode();
                     key = key * 397 ^ area.Top.GetHashCode();
                     key = key * 397 ^ area.Right.GetHashCode();
@@ -1154,12 +1153,12 @@ namespace InFalsusPractice
         /// </summary>
         private static void ReleaseInput()
         {
-            if ((_nativeControl != 0 && GUIUtility.hotControl == _nativeControl)
+            if ((_dragControl != 0 && GUIUtility.hotControl == _dragControl)
                 || (_buttonControl != 0 && GUIUtility.hotControl == _buttonControl))
             {
                 GUIUtility.hotControl = 0;
             }
-            _nativeControl = _buttonControl = 0;
+            _dragControl = _buttonControl = 0;
             _dragging = false;
             Clicks.Cancel();
         }
