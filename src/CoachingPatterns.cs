@@ -210,23 +210,23 @@ namespace InFalsusPractice {
             return detail;
         }
         static TapMotif SkyPatternAt(IReadOnlyList<PracticeNote> notes,IReadOnlyList<int> order,int focus){
-            PracticeNote danger=notes[focus];if(!SkyInput(danger))return null;
-            if(danger.Kind==PracticeNoteKind.Flick){PracticeNote previous=new PracticeNote();bool found=false;double prevStart=-1;
+            PracticeNote focusNote=notes[focus];if(!SkyInput(focusNote))return null;
+            if(focusNote.Kind==PracticeNoteKind.Flick){PracticeNote previous=new PracticeNote();bool found=false;double prevStart=-1;
                 // Picks the latest flick that starts at least 25 ms and at most 320 ms before this
                 // one.
-                foreach(int i in order){PracticeNote n=notes[i];if(n.Start>=danger.Start-ChordGap)break;if(n.Kind==PracticeNoteKind.Flick&&danger.Start-n.Start<=NearbyGap&&n.Start>prevStart){previous=n;prevStart=n.Start;found=true;}}
+                foreach(int i in order){PracticeNote n=notes[i];if(n.Start>=focusNote.Start-ChordGap)break;if(n.Kind==PracticeNoteKind.Flick&&focusNote.Start-n.Start<=NearbyGap&&n.Start>prevStart){previous=n;prevStart=n.Start;found=true;}}
                 // A direction change counts only when neither flick is mirror-invariant.
-                bool reversal=found&&!danger.FlickMirrorInvariant&&!previous.FlickMirrorInvariant&&danger.RightFlick!=previous.RightFlick;
-                string direction=danger.FlickMirrorInvariant?"Flick":danger.RightFlick?"Flick：向右":"Flick：向左";
+                bool reversal=found&&!focusNote.FlickMirrorInvariant&&!previous.FlickMirrorInvariant&&focusNote.RightFlick!=previous.RightFlick;
+                string direction=focusNote.FlickMirrorInvariant?"Flick":focusNote.RightFlick?"Flick：向右":"Flick：向左";
                 return new TapMotif{Name=reversal?"Flick换向":"Flick衔接",Sequence=direction,
-                    Role=reversal?"Flick换向落点":"Flick落点",Start=found?previous.Start:danger.Start,
-                    End=danger.Start+.100,Rate=found?1.0/(danger.Start-previous.Start):0};}
-            bool moving=Math.Abs(danger.EndLane-danger.Lane)>.3f; bool back=false;
+                    Role=reversal?"Flick换向落点":"Flick落点",Start=found?previous.Start:focusNote.Start,
+                    End=focusNote.Start+.100,Rate=found?1.0/(focusNote.Start-previous.Start):0};}
+            bool moving=Math.Abs(focusNote.EndLane-focusNote.Lane)>.3f; bool back=false;
             // A fold-back needs an earlier moving sky note that ended within 0.12 s before this
             // one. Its end must lie within half a lane of this start, and it must move in the
             // opposite direction.
-            if(moving) foreach(int i in order){var other=notes[i]; if(i==focus||other.Kind!=PracticeNoteKind.Sky||other.End>danger.Start+ChordGap||danger.Start-other.End>.12||Math.Abs(other.EndLane-danger.Lane)>.500f||Math.Abs(other.EndLane-other.Lane)<=.3f||Math.Sign(other.EndLane-other.Lane)==Math.Sign(danger.EndLane-danger.Lane))continue;back=true;break;}
-            return new TapMotif{Name=back?"天键折返":moving?"天键移动":"空域保持",Sequence=moving?danger.EndLane>danger.Lane?"空域：左→右":"空域：右→左":"空域保持",Role=back?"天键回转段":moving?"天键移动段":"空域保持段",Start=danger.Start,End=Math.Max(danger.Start+.100,danger.End),Rate=0};
+            if(moving) foreach(int i in order){var other=notes[i]; if(i==focus||other.Kind!=PracticeNoteKind.Sky||other.End>focusNote.Start+ChordGap||focusNote.Start-other.End>.12||Math.Abs(other.EndLane-focusNote.Lane)>.500f||Math.Abs(other.EndLane-other.Lane)<=.3f||Math.Sign(other.EndLane-other.Lane)==Math.Sign(focusNote.EndLane-focusNote.Lane))continue;back=true;break;}
+            return new TapMotif{Name=back?"天键折返":moving?"天键移动":"空域保持",Sequence=moving?focusNote.EndLane>focusNote.Lane?"空域：左→右":"空域：右→左":"空域保持",Role=back?"天键回转段":moving?"天键移动段":"空域保持段",Start=focusNote.Start,End=Math.Max(focusNote.Start+.100,focusNote.End),Rate=0};
         }
         internal static int FloorTapMask(PracticeNote n){
             if(n.Kind!=PracticeNoteKind.Tap||n.Surface!=PracticeNoteSurface.Floor)return 0;
@@ -283,12 +283,12 @@ namespace InFalsusPractice {
             // A lone lane-2 or lane-3 tap anchors the pair at itself first. Otherwise the focus is
             // taken as the second half of a pair that began one step earlier, then as the first
             // half.
-            int gravityCenter=(masks[focusStep]==2||masks[focusStep]==4)&&Unit(focusStep)?focusStep:Unit(focusStep-1)?focusStep-1:Unit(focusStep)?focusStep:-1;
-            if(gravityCenter>=0){
-                string pair=Sequence(notes,local,gravityCenter,gravityCenter+1);
+            int pairStart=(masks[focusStep]==2||masks[focusStep]==4)&&Unit(focusStep)?focusStep:Unit(focusStep-1)?focusStep-1:Unit(focusStep)?focusStep:-1;
+            if(pairStart>=0){
+                string pair=Sequence(notes,local,pairStart,pairStart+1);
                 bool single=masks[focusStep]==2||masks[focusStep]==4;
                 return new TapMotif{Name="裤衩",Sequence=pair,
-                    Role=single?"裤衩单键":"裤衩双押中的落点",Start=local[gravityCenter].Time,End=local[gravityCenter+1].Time};
+                    Role=single?"裤衩单键":"裤衩双押中的落点",Start=local[pairStart].Time,End=local[pairStart+1].Time};
             }
             bool Covers(int i,int mask)=>((masks[i]<<1|singleMasks[i])&mask)!=0;
             int best=focusStep,bestEnd=focusStep,bestCount=1;
