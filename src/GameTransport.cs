@@ -108,7 +108,7 @@ public sealed partial class GameTransport:IPracticeTransport{
   // repeated overwrites still hit the timeout.
   if(!OwnsAudioCommand(pauseAfterControl,resumeAudioBase,resumeAt)){RestartAudioPreparation(true);return;}
   // Speed is compared as float because Command stores it as float.
-  var state=audio!._DvA;bool ready=(int)state._hvA==(pauseAfterControl?1:2)&&state._ivA==resumeAudioBase&&state._IvA==(float)speed;
+  var state=audio!._DvA;bool ready=state._hvA==(pauseAfterControl?_J._Dg._eg._hA:_J._Dg._eg._iA)&&state._ivA==resumeAudioBase&&state._IvA==(float)speed;
   if(pauseAfterControl&&ready&&!PauseAcknowledged()){RestartAudioPreparation(true);return;}
   // Playing only counts as synced once the native anchor matches and that moment has passed.
   if(!pauseAfterControl)ready&=state._HvA._hwA==resumeAt&&NativeStopwatch.GetTimestamp()>=resumeAt;
@@ -118,7 +118,7 @@ public sealed partial class GameTransport:IPracticeTransport{
   AnchorChart();if(feedbackPending&&!ExternalPaused){scene!._sk();feedbackPending=false;Plugin.LogInfo($"练习回跳完成，时钟与显示复位已同步：{target:F2} 秒，跳过 {skippedJudgements} / {GameScene._DN._UEA._cCb} 个判定{(ExternalPaused?"，保持游戏暂停":"")}");}else if(seeking)Plugin.LogInfo($"练习已定位：{target:F2} 秒，等待官方继续完成后恢复判定显示。");
   seeking=false;transition=false;resumeIssued=false;FinishRestore();
  }catch(Exception error){SeekError=error;try{Command(target-Offset,true);}catch{}throw;}}
- bool OwnsAudioCommand(bool paused,double audioBase,long?anchor=null){var state=audio!._dvA;return(int)state._hvA==(paused?1:2)&&state._ivA==audioBase&&state._IvA==(float)speed&&(anchor==null||state._HvA._hwA==anchor);}
+ bool OwnsAudioCommand(bool paused,double audioBase,long?anchor=null){var state=audio!._dvA;return state._hvA==(paused?_J._Dg._eg._hA:_J._Dg._eg._iA)&&state._ivA==audioBase&&state._IvA==(float)speed&&(anchor==null||state._HvA._hwA==anchor);}
  bool PauseAcknowledged(){var state=audio!._dvA;var cache=audio._DvA;return cache._hvA==_J._Dg._eg._hA&&state._ivA==cache._ivA&&state._IvA==cache._IvA&&PitchPreserver.ChannelPaused(ChannelHandle)&&audio._bvA._UiA();}
  TimeoutException ControlTimeout(string stage){string byteDiagnostics;try{var state=audio!._dvA;var cache=audio._DvA;byteDiagnostics=$"；请求 {(int)state._hvA} / {state._ivA:R} / {state._IvA:R}，原生缓存 {(int)cache._hvA} / {cache._ivA:R} / {cache._IvA:R}，通道暂停={PitchPreserver.ChannelPaused(ChannelHandle)}，流就绪={audio._bvA._UiA()}，准备阶段={(pauseProbe?"刷新":"目标")}";}catch{byteDiagnostics="；读取音频确认状态失败";}return new TimeoutException(stage+byteDiagnostics);}
  void AnchorChart(){var controller=GameScene._DN;controller._WEA=target;controller._xEA=new _J._gg{_hwA=NativeStopwatch.GetTimestamp()};scene!.track?._CBA(target);}
