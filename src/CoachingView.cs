@@ -1,36 +1,8 @@
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
-using BepInEx.Unity.IL2CPP.Utils;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using UnityEngine;
-using Game;
-using Game.Audio;
-using Game.Common;
-using Game.Data;
-using Game.Data.CalculateData;
-using Game.Data.GameData;
-using Game.Data.Master;
-using Game.Data.MusicListCache;
-using Game.Data.SaveData;
-using Game.Datasets;
-using Game.Enums.Workshop;
-using Game.NativeTime;
-using Game.Notes;
-using Game.UI.Common;
-using Game.Utilities;
-using GameIL2CPP;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using FMODUnity;
 
 namespace InFalsusPractice
 {

@@ -1,5 +1,4 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Game.UI.Common;
 using UnityEngine;
 using System;
 using System.Globalization;

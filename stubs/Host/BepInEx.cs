@@ -163,9 +163,3 @@ namespace BepInEx.Unity.IL2CPP
         static UnityEngine.GameObject Manager => manager ??= new UnityEngine.GameObject("BepInEx_Manager");
     }
 }
-
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    /// <summary>Present so that the namespace exists; the plug-in only imports it.</summary>
-    public static class MonoBehaviourExtensions { }
-}

@@ -1,5 +1,5 @@
-// Stand-in for the game's own assemblies (the readable ifapp.* namespaces, the obfuscated _b, _E,
-// _J, _K, _k ones, and namespaces the plug-in only imports): not the real game. Members are the ones
+// Stand-in for the game's own assemblies (the readable ifapp.* namespaces and the obfuscated _b, _E,
+// _J, _K, _k ones): not the real game. Members are the ones
 // the plug-in reads and writes, each a plain field, list or clock. Types that the plug-in reaches only
 // through members have plain names here, in ifapp.Game.Runtime.
 using System.Runtime.CompilerServices;
@@ -575,22 +575,3 @@ namespace _k
         public int _okA(SettingKey key, int defaultValue) => Values.TryGetValue(key, out var value) ? value : defaultValue;
     }
 }
-
-// Namespaces the plug-in imports but uses nothing from; each needs a type to exist in metadata.
-namespace Game { static class Present { } }
-namespace Game.Audio { static class Present { } }
-namespace Game.Common { static class Present { } }
-namespace Game.Data { static class Present { } }
-namespace Game.Data.CalculateData { static class Present { } }
-namespace Game.Data.GameData { static class Present { } }
-namespace Game.Data.Master { static class Present { } }
-namespace Game.Data.MusicListCache { static class Present { } }
-namespace Game.Data.SaveData { static class Present { } }
-namespace Game.Datasets { static class Present { } }
-namespace Game.Enums.Workshop { static class Present { } }
-namespace Game.NativeTime { static class Present { } }
-namespace Game.Notes { static class Present { } }
-namespace Game.UI.Common { static class Present { } }
-namespace Game.Utilities { static class Present { } }
-namespace GameIL2CPP { static class Present { } }
-namespace FMODUnity { static class Present { } }
