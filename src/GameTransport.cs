@@ -120,7 +120,7 @@ public sealed partial class GameTransport:IPracticeTransport{
  }catch(Exception error){SeekError=error;try{Command(target-Offset,true);}catch{}throw;}}
  bool OwnsAudioCommand(bool paused,double audioBase,long?anchor=null){var state=audio!._dvA;return state._hvA==(paused?_J._Dg._eg._hA:_J._Dg._eg._iA)&&state._ivA==audioBase&&state._IvA==(float)speed&&(anchor==null||state._HvA._hwA==anchor);}
  bool PauseAcknowledged(){var state=audio!._dvA;var cache=audio._DvA;return cache._hvA==_J._Dg._eg._hA&&state._ivA==cache._ivA&&state._IvA==cache._IvA&&PitchPreserver.ChannelPaused(ChannelHandle)&&audio._bvA._UiA();}
- TimeoutException ControlTimeout(string stage){string byteDiagnostics;try{var state=audio!._dvA;var cache=audio._DvA;byteDiagnostics=$"；请求 {(int)state._hvA} / {state._ivA:R} / {state._IvA:R}，原生缓存 {(int)cache._hvA} / {cache._ivA:R} / {cache._IvA:R}，通道暂停={PitchPreserver.ChannelPaused(ChannelHandle)}，流就绪={audio._bvA._UiA()}，准备阶段={(pauseProbe?"刷新":"目标")}";}catch{byteDiagnostics="；读取音频确认状态失败";}return new TimeoutException(stage+byteDiagnostics);}
+ TimeoutException ControlTimeout(string stage){string diagnostics;try{var state=audio!._dvA;var cache=audio._DvA;diagnostics=$"；请求 {(int)state._hvA} / {state._ivA:R} / {state._IvA:R}，原生缓存 {(int)cache._hvA} / {cache._ivA:R} / {cache._IvA:R}，通道暂停={PitchPreserver.ChannelPaused(ChannelHandle)}，流就绪={audio._bvA._UiA()}，准备阶段={(pauseProbe?"刷新":"目标")}";}catch{diagnostics="；读取音频确认状态失败";}return new TimeoutException(stage+diagnostics);}
  void AnchorChart(){var controller=GameScene._DN;controller._WEA=target;controller._xEA=new _J._gg{_hwA=NativeStopwatch.GetTimestamp()};scene!.track?._CBA(target);}
  /// <summary>
  /// Restore values are captured first because Busy, IsPaused and Ready depend on the flags cleared

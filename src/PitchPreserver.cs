@@ -18,7 +18,7 @@ public sealed class PitchPreserver {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int RemoveCall(IntPtr channel, IntPtr dsp);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    delegate int ReleaseCall(IntPtr dsp);
+    delegate int DspCall(IntPtr dsp);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int PausedCall(IntPtr channel, out int paused);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -29,7 +29,7 @@ public sealed class PitchPreserver {
     static FloatCall _setFloat;
     static AddCall _add;
     static RemoveCall _remove;
-    static ReleaseCall _release, _reset;
+    static DspCall _release, _reset;
     static PausedCall _paused;
     static FormatCall _format;
     IntPtr _channel, _first, _second;
@@ -47,8 +47,8 @@ public sealed class PitchPreserver {
         _setFloat = Function<FloatCall>("FMOD5_DSP_SetParameterFloat");
         _add = Function<AddCall>("FMOD5_Channel_AddDSP");
         _remove = Function<RemoveCall>("FMOD5_Channel_RemoveDSP");
-        _release = Function<ReleaseCall>("FMOD5_DSP_Release");
-        _reset = Function<ReleaseCall>("FMOD5_DSP_Reset");
+        _release = Function<DspCall>("FMOD5_DSP_Release");
+        _reset = Function<DspCall>("FMOD5_DSP_Reset");
         _paused = Function<PausedCall>("FMOD5_Channel_GetPaused");
         _format = Function<FormatCall>("FMOD5_System_GetSoftwareFormat");
     }
