@@ -164,11 +164,11 @@ namespace InFalsusPractice
             if (ValidRangePoint(state.HasA, state.A, state.Duration) &&
                 ValidRangePoint(state.HasB, state.B, state.Duration) && state.B > state.A)
             {
-                double top = Math.Max(window.Start, state.A), bottom = Math.Min(window.End, state.B);
-                if (bottom > top)
+                double bandStart = Math.Max(window.Start, state.A), bandEnd = Math.Min(window.End, state.B);
+                if (bandEnd > bandStart)
                 {
-                    float bandTop = ProjectionY(lanes, window, bottom);
-                    float bandBottom = ProjectionY(lanes, window, top);
+                    float bandTop = ProjectionY(lanes, window, bandEnd);
+                    float bandBottom = ProjectionY(lanes, window, bandStart);
                     Fill(new Rect(lanes.x, bandTop, lanes.width, bandBottom - bandTop),
                         new Color(.35f, .95f, .68f, .045f));
                 }
